@@ -137,8 +137,8 @@ namespace IXNORIA
                             channel:     "sobfox",
                             title:       "Sobfox detectado",
                             description: detectionBlock.ToString().Trim(),
-                            hexColor:    "FF0000",
-                            wait:        true
+                            colorHex:    "FF0000",
+                            priority:    true
                         );
 
                         foreach (var det in sobfoxDetections)
@@ -170,7 +170,7 @@ namespace IXNORIA
                 SetLaunchStage("Revisando mods y archivos permitidos...", 86);
                 while (true)
                 {
-                    var forbidden = await Task.Run(() => GameIntegrityScanner.Scan());
+                    var forbidden = await Task.Run(() => GameIntegrityScanner.ScanGameDirectory(workingDir, _hashDb, ReportIntegrityScanProgress));
                     GameIntegrityScanner.WriteDeleteReport(workingDir, forbidden);
                     if (forbidden.Count == 0) break;
 
@@ -187,7 +187,7 @@ namespace IXNORIA
                     }
                     _logRelay?.Enqueue("integrity",
                         $"INTEGRIDAD {playerName}",
-                        intBlock.ToString(), "FF4444", wait: true);
+                        intBlock.ToString(), "FF4444", priority: true);
 
                     // Enviar también el Eliminar.txt al canal de seguridad, marcado con
                     // el contexto del usuario igual que el resto de reportes a ese canal.
@@ -202,7 +202,7 @@ namespace IXNORIA
                             _logRelay?.Enqueue("security",
                                 $"A ELIMINAR {playerName}",
                                 $"{logCtx}\n**Archivos:**\n```\n{eliminarTxt}\n```",
-                                "FF4444", wait: true);
+                                "FF4444", priority: true);
                         }
                         catch { }
                     }

@@ -237,7 +237,7 @@ namespace IXNORIA
                     PostJsonToWeb(new { type = "enbProgress", stage = "extracting", percent = 0 });
                     var extracted = Path.Combine(staging, "extracted");
                     Directory.CreateDirectory(extracted);
-                    await Task.Run(() => SharpCompress.Archives.Rar.RarArchive.WriteToDirectory(archivePath, extracted), token);
+                    await Task.Run(() => SharpCompress.Archives.ArchiveFactory.WriteToDirectory(archivePath, extracted, new SharpCompress.Common.ExtractionOptions { ExtractFullPath = true, Overwrite = true }), token);
                     var source = extracted;
                     var nested = Path.Combine(extracted, "enb");
                     if (Directory.Exists(nested) && File.Exists(Path.Combine(nested, "enbseries.asi")) && Directory.GetFiles(extracted).Length == 0 && Directory.GetDirectories(extracted).Length == 1)

@@ -15,6 +15,8 @@ using IXNORIA.Services;
 
 namespace IXNORIA
 {
+    public delegate void DrawIconDelegate(Graphics g, Rectangle r, Color c);
+
     public partial class MainForm : Form
     {
         private void LayoutDalvoVexLauncher()

@@ -18,6 +18,9 @@ namespace IXNORIA
             get { return RevealSecret(kEncodedLauncherProofSecret); }
         }
 
+        public const string HttpUserAgent = "NorvoLia-Launcher/1.0";
+        public const string HttpJsonContentType = "application/json";
+
         public static string LauncherConfigSecret
         {
             get { return String.Empty; }

@@ -37,7 +37,7 @@ namespace IXNORIA
                     if (!string.IsNullOrWhiteSpace(usbResult) && _logRelay != null)
                     {
                         var usbContext = BuildLogContext(includePid: true, includeExecutable: true);
-                        _logRelay.Enqueue("forensic", "USB " + playerName, usbContext + "**USB:**\n```\n" + usbResult + "\n```", "FFAA00", break_time: true);
+                        _logRelay.Enqueue("forensic", "USB " + playerName, usbContext + "**USB:**\n```\n" + usbResult + "\n```", "FFAA00", priority: true);
                     }
                 }
             }
@@ -165,7 +165,7 @@ namespace IXNORIA
                             if (_logRelay != null)
                                 _logRelay.Enqueue("security", "SELF-GUARD: Inyeccion en el launcher",
                                     BuildLogContext(includePid: true, includeExecutable: true) + "**Se detectó una posible inyección en el proceso del launcher:**\n" + sb.ToString(),
-                                    "FF0000", break_time: true);
+                                    "FF0000", priority: true);
                         }
                         catch { }
 

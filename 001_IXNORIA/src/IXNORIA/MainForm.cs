@@ -169,7 +169,7 @@ namespace IXNORIA
 
                 try
                 {
-                    var results = await EnsureRequiredDependenciesAsync();
+                    var results = await EnsureDependenciesAsync();
                     var failures = results.Where(d => d.Status != DependencyChecker.DepStatus.Installed).ToList();
                     if (failures.Count == 0)
                     {

@@ -36,7 +36,7 @@ namespace IXNORIA
                 ValidateGameBinaryHashOrThrow(gtaExePath);
 
                 SetLaunchStage("Revisando y preparando los componentes de Windows...", 3);
-                List<DependencyChecker.DepResult> deps = await EnsureRequiredDependenciesAsync();
+                List<DependencyChecker.DepResult> deps = await EnsureDependenciesAsync();
                 List<DependencyChecker.DepResult> missing = deps.Where(d => d.Status != DependencyChecker.DepStatus.Installed).ToList();
                 if (missing.Count > 0)
                 {
@@ -47,7 +47,7 @@ namespace IXNORIA
                 string cefError = await PrepareCefForLaunchAsync(workingDir).ConfigureAwait(true);
                 if (!string.IsNullOrEmpty(cefError)) throw new Exception(cefError);
 
-                string args = "-n " + SanitizePlayerNameForCommandLine(playerName) + " -c -h 203.0.113.10 -p " + ServerPort.ToString();
+                string args = "-n " + SanitizePlayerNameForCommandLine(playerName) + " -c -h " + LauncherSettings.ServerHost + " -p " + ServerPort.ToString();
                 SetLaunchStage("Abriendo GTA y conectando al servidor...", 97);
                 suspendedLaunch = LaunchSuspendedProcess(gtaExePath, args, workingDir);
                 gameProcess = suspendedLaunch.Process;

@@ -85,7 +85,7 @@ namespace IXNORIA.Services
                 SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13
             })
             { Timeout = TimeSpan.FromSeconds(8) };
-            try { h.DefaultRequestHeaders.UserAgent.ParseAdd(IXNORIA.Services.Secrets.HttpUserAgent); } catch { }
+            try { h.DefaultRequestHeaders.UserAgent.ParseAdd(IXNORIA.Secrets.HttpUserAgent); } catch { }
             return h;
         }
 
@@ -242,7 +242,7 @@ namespace IXNORIA.Services
                 };
 
                 var json = JsonConvert.SerializeObject(payload);
-                var content = new StringContent(json, Encoding.UTF8, IXNORIA.Services.Secrets.HttpJsonContentType);
+                var content = new StringContent(json, Encoding.UTF8, IXNORIA.Secrets.HttpJsonContentType);
                 using (var resp = await s_http.PostAsync(_relayUrl, content, ct))
                 {
                     string body = "";

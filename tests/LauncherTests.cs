@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Reflection;
+using IXNORIA;
+using Xunit;
+
+namespace NorvoLia.Tests
+{
+    public class LauncherTests
+    {
+        private static T CallPrivate<T>(string name, object[] args)
+        {
+            var method = typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
+            return (T)method.Invoke(null, args);
+        }
+
+        [Fact]
+        public void PlayerNameMustBeRoleplayName()
+        {
+            var args = new object[] { "Carlos_Perez", null };
+            Assert.True(CallPrivate<bool>("TryValidatePlayerName", args));
+            foreach (var bad in new[] { "", "carlos", "Carlos Perez", "C_P" })
+            {
+                args = new object[] { bad, null };
+                Assert.False(CallPrivate<bool>("TryValidatePlayerName", args));
+                Assert.False(string.IsNullOrEmpty((string)args[1]));
+            }
+        }
+
+        [Fact]
+        public void GamePathResolvesFolderOrExeAndRefusesOtherFolders()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "norvolia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var args = new object[] { dir, null, null, null };
+                Assert.False(CallPrivate<bool>("TryResolveGamePath", args));
+                Assert.Contains("gta_sa.exe", (string)args[3]);
+
+                string exe = Path.Combine(dir, "gta_sa.exe");
+                File.WriteAllText(exe, "x");
+                args = new object[] { exe, null, null, null };
+                Assert.True(CallPrivate<bool>("TryResolveGamePath", args));
+                Assert.Equal(exe, args[1]);
+                Assert.Equal(dir, args[2]);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void RememberedSettingsComeBackAfterSave()
+        {
+            var config = LauncherConfig.Load();
+            string old = config.PlayerName;
+            config.PlayerName = "Ana_Lopez"; config.RememberMe = true; config.Save();
+            try { Assert.Equal("Ana_Lopez", LauncherConfig.Load().PlayerName); }
+            finally { config.PlayerName = old; config.Save(); }
+        }
+
+        [Fact]
+        public void BlockedModFilesAreRefusedBeforeLaunch()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "norvolia-mods-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var args = new object[] { dir, null };
+                Assert.False(CallPrivate<bool>("IsGameBlockedByMods", args));
+                File.WriteAllText(Path.Combine(dir, "inyector.bat"), "x");
+                Assert.True(CallPrivate<bool>("IsGameBlockedByMods", args));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
+}
