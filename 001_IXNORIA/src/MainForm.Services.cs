@@ -324,6 +324,7 @@ namespace IXNORIA
                 StopHeartbeat();
                 SetStatusText("La sesión terminó. Vuelve a iniciar sesión.");
             }
+            else if (status != ApiModeStrings.OkHeartbeat) DebugLog("Latido rechazado: " + status);
         }
 
         private async Task LogoutAsync()
