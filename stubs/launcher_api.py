@@ -6,7 +6,8 @@ answering {"status": OK_CHALLENGE | OK_AUTHORIZED | OK_HEARTBEAT | OK | ERROR_*}
 checked with LauncherProofBuilder's rule (HMAC-SHA256 over the canonical string, key derived from the launcher
 secret and the challenge). Players come from data/players.json; session tokens expire SESSION_TTL seconds
 after the last heartbeat. GET /?mode=version (or config) serves data/version.json, with gta_sa_hash_x86 computed
-from files/gta_sa.exe when that file exists; GET /?mode=ip answers the caller's address.
+from files/gta_sa.exe when that file exists and launcher_w7_url_x86/hash pointing at files/NorvoLia.exe (a newer
+build put there for self-update), served under GET /files/<name>; GET /?mode=ip answers the caller's address.
 POST /log records what LogRelayService sends into relay.log. Usage:
   python3 stubs/launcher_api.py [--port 8081] [--secret PLACEHOLDER]
 """
@@ -85,12 +86,18 @@ def handle(req):
         return {"status": "OK_HEARTBEAT", "expires_in": SESSION_TTL}
     return {"status": "ERROR_UNKNOWN_MODE"}
 
-def version_json():
+def sha256_of(path):
+    with open(path, "rb") as f: return hashlib.sha256(f.read()).hexdigest()
+
+def version_json(base_url):
     with open(os.path.join(DATA, "version.json"), encoding="utf-8") as f:
         cfg = json.load(f)
-    exe = os.path.join(HERE, "files", "gta_sa.exe")
-    if os.path.exists(exe):
-        with open(exe, "rb") as f: cfg["gta_sa_hash_x86"] = hashlib.sha256(f.read()).hexdigest()
+    files = os.path.join(HERE, "files")
+    if os.path.exists(os.path.join(files, "gta_sa.exe")):
+        cfg["gta_sa_hash_x86"] = sha256_of(os.path.join(files, "gta_sa.exe"))
+    if os.path.exists(os.path.join(files, "NorvoLia.exe")):  # a newer launcher build offered for self-update
+        cfg.setdefault("launcher_w7_hash_x86", sha256_of(os.path.join(files, "NorvoLia.exe")))
+        cfg["launcher_w7_url_x86"] = cfg.get("launcher_w7_url_x86") or base_url + "files/NorvoLia.exe"
     return cfg
 
 class Handler(BaseHTTPRequestHandler):
@@ -105,8 +112,18 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def do_GET(self):
-        mode = parse_qs(urlparse(self.path).query).get("mode", [""])[0]
-        if mode in ("version", "config"): self.reply(version_json())
+        url = urlparse(self.path)
+        if url.path.startswith("/files/"):
+            name = os.path.basename(url.path)
+            path = os.path.join(HERE, "files", name)
+            if not name or not os.path.isfile(path): return self.reply({"status": "NOT_FOUND"}, 404)
+            with open(path, "rb") as f: body = f.read()
+            self.send_response(200)
+            self.send_header("Content-Length", str(len(body)))
+            self.end_headers()
+            return self.wfile.write(body)
+        mode = parse_qs(url.query).get("mode", [""])[0]
+        if mode in ("version", "config"): self.reply(version_json(f"http://{self.headers.get('Host')}/"))
         elif mode == "ip": self.reply({"ip": self.client_address[0]})
         else: self.reply({"status": "ERROR_UNKNOWN_MODE"}, 404)
 

@@ -128,8 +128,13 @@ namespace IXNORIA
                 return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
         }
 
-        private static string GetCurrentLauncherVersion() =>
-            System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
+        // As Updater.GetCurrentVersion reads it: the informational version without its "+build" suffix.
+        private static string GetCurrentLauncherVersion()
+        {
+            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            string info = System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(assembly)?.InformationalVersion;
+            return !string.IsNullOrWhiteSpace(info) ? info.Split('+')[0].Trim() : assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+        }
 
         private static string GetWindowsBuildDiagnostic()
         {
@@ -340,6 +345,43 @@ namespace IXNORIA
             LauncherProofBuilder.SessionProofKey = "";
         }
 
+        // Downloads launcher_w7_url_x86 into TEMP, checks launcher_w7_hash_x86 and hands over to MELVINIX.Updater.exe, then exits.
+        // Returns the reason when it could not.
+        private async Task<string> StartLauncherSelfUpdateAsync()
+        {
+            string url = _remoteLauncherConfig.launcher_w7_url_x86, hash = (_remoteLauncherConfig.launcher_w7_hash_x86 ?? "").Trim().ToUpperInvariant();
+            if (!Uri.TryCreate(url ?? "", UriKind.Absolute, out var uri) || !Regex.IsMatch(hash, "^[A-F0-9]{64}$"))
+                return "La actualización no está configurada correctamente en version.json.";
+            string updater = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath) ?? "", "MELVINIX.Updater.exe");
+            if (!File.Exists(updater)) return "No se encontró MELVINIX.Updater.exe junto al launcher.";
+            string temp = Path.Combine(Path.GetTempPath(), "NorvoLia-update-" + Guid.NewGuid().ToString("N") + ".exe");
+            try
+            {
+                using (var response = await _fileTransferHttp.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead))
+                {
+                    response.EnsureSuccessStatusCode();
+                    using (var output = File.Create(temp)) await response.Content.CopyToAsync(output);
+                }
+                if (!CalculateFileHashSha256(temp).Equals(hash, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(temp);
+                    return "La descarga de la actualización no coincide con el hash oficial. No se ha reemplazado nada.";
+                }
+                string args = "--apply --pid " + Process.GetCurrentProcess().Id + " --target \"" + Application.ExecutablePath + "\" --hash " + hash + " --temp \"" + temp + "\" --relaunch";
+                string resume = _officialInstallerLaunch ? _installerSelectedGamePath : null;
+                if (!string.IsNullOrWhiteSpace(resume) && Path.IsPathRooted(resume))
+                    args += " --resume-game-path " + Convert.ToBase64String(Encoding.UTF8.GetBytes(resume));
+                Process.Start(new ProcessStartInfo(updater, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(updater) });
+                Application.Exit();
+                return null;
+            }
+            catch (Exception ex)
+            {
+                try { File.Delete(temp); } catch { }
+                return BuildOperationError("descargar la actualización del launcher", ex);
+            }
+        }
+
         // ── Estado del servidor SA-MP ──
         private async Task RefreshServerStatusAsync()
         {
@@ -383,8 +425,12 @@ namespace IXNORIA
                 if (remote != null && local != null && remote > local)
                 {
                     _launcherVersionVerified = false;
-                    lblStatus.Text = "Hay una nueva versión del launcher (" + remote + ").";
-                    return;
+                    lblStatus.Text = "Descargando la versión " + remote + " del launcher...";
+                    string error = await StartLauncherSelfUpdateAsync();
+                    if (error == null) return;
+                    DebugLog("Autoactualización: " + error);
+                    ShowCustomAlert("Actualización del launcher", error);
+                    if (_remoteLauncherConfig.force_update) { lblStatus.Text = "Actualización obligatoria pendiente."; return; }
                 }
                 _launcherVersionVerified = true;
                 lblStatus.Text = "Listo para jugar.";
