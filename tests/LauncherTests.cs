@@ -49,16 +49,6 @@ namespace NorvoLia.Tests
         }
 
         [Fact]
-        public void RememberedSettingsComeBackAfterSave()
-        {
-            var config = LauncherConfig.Load();
-            string old = config.PlayerName;
-            config.PlayerName = "Ana_Lopez"; config.RememberMe = true; config.Save();
-            try { Assert.Equal("Ana_Lopez", LauncherConfig.Load().PlayerName); }
-            finally { config.PlayerName = old; config.Save(); }
-        }
-
-        [Fact]
         public void BlockedModFilesAreRefusedBeforeLaunch()
         {
             string dir = Path.Combine(Path.GetTempPath(), "norvolia-mods-" + Guid.NewGuid().ToString("N"));

@@ -57,6 +57,7 @@ namespace IXNORIA
         private LauncherRemoteConfig _remoteLauncherConfig;
         private SampServerInfo _lastServerInfo;
         private CancellationTokenSource _packageCancellation;
+        private readonly CancellationTokenSource _selfGuardCancellation = new CancellationTokenSource();
 
         private bool _inGame, _isWebViewReady, _modernFilesVerified, _launcherVersionVerified, _isCheckingLauncherUpdate = true;
         private bool _preLaunchScanDoneThisSession, _blockedByAntiCheat, _officialInstallerLaunch;
@@ -84,10 +85,11 @@ namespace IXNORIA
             _hashDb = new HashDatabase();
             InitializeModernCyteBexUI();
 
+            bool remember = _config.RememberMe; // the switches' change handlers save, so read it before they run
             txtPlayerName.Text = _config.PlayerName ?? "";
             txtGamePath.Text = !string.IsNullOrWhiteSpace(_installerSelectedGamePath) ? _installerSelectedGamePath : _config.GamePath ?? "";
             switchSafeMode.Checked = _config.SafeMode;
-            switchRemember.Checked = _config.RememberMe;
+            switchRemember.Checked = remember;
             ApplyPlayButtonState();
 
             _processMonitor = new ProcessMonitor();
@@ -98,7 +100,10 @@ namespace IXNORIA
             _usbScanner = new UsbScanner();
             var logger = new Logger(_logRelay);
             _guardian = new Guardian(logger, () => { _ = HandleAntiCheatDetectionAsync("Guardian: herramienta detectada"); });
+            _guardian.CheckCleanExit();
+            _guardian.StartProtection();
             SelfIntegrity.Start(logger);
+            _ = RunSelfGuardAsync(_selfGuardCancellation.Token, Process.GetCurrentProcess().Id);
             Action<string> onDetected = reason => { _ = HandleAntiCheatDetectionAsync(reason); };
             AntiDebug.Start(onDetected);
             AntiTamper.Start(onDetected);
