@@ -214,9 +214,11 @@ namespace IXNORIA
                     foreach (var e in entries)
                     {
                         if (e.Object != gameObject || e.OwnerPid == (ushort)self || e.OwnerPid == pid || (e.GrantedAccess & dangerous) == 0) continue;
-                        string owner = "?";
-                        try { using (var p = Process.GetProcessById((int)e.OwnerPid)) owner = p.ProcessName; } catch { }
+                        string owner = "?", ownerPath = null;
+                        try { using (var p = Process.GetProcessById(e.OwnerPid)) { owner = p.ProcessName; ownerPath = p.MainModule?.FileName; } } catch { }
                         if (owner.Equals("csrss", StringComparison.OrdinalIgnoreCase) || owner.Equals("lsass", StringComparison.OrdinalIgnoreCase) || owner.Equals("System", StringComparison.OrdinalIgnoreCase)) continue;
+                        // Signed system and security software (antivirus, Task Manager) opens such handles too.
+                        if (ownerPath != null && IsTrustedSignedFile(ownerPath)) continue;
                         sb.AppendLine($"{owner} (PID {e.OwnerPid}) acceso 0x{e.GrantedAccess:X}");
                     }
                     return sb.Length > 0 ? sb.ToString().TrimEnd() : null;
