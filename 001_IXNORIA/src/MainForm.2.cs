@@ -226,7 +226,7 @@ namespace IXNORIA
                 SyncStateToWeb();
 
                 SetLaunchStage("Conectando con NorvoLia...", 95);
-                await LaunchGameAsync(gameExePath, workingDir, playerName);
+                await LaunchGameAsync(workingDir, gameExePath, playerName);
             }
             catch (Exception ex)
             {
