@@ -62,5 +62,22 @@ namespace NorvoLia.Tests
             }
             finally { Directory.Delete(dir, true); }
         }
+    
+
+        [Fact]
+        public void FileManifestIsAcceptedOnlyWithItsSignature()
+        {
+            var service = typeof(MainForm).Assembly.GetType("IXNORIA.GameFileUpdateService");
+            var manifestType = service.GetNestedType("Manifest", BindingFlags.NonPublic);
+            var verify = service.GetMethod("VerifyManifestSignature", BindingFlags.NonPublic | BindingFlags.Static);
+            string hash = new string('a', 64);
+            string sig = IXNORIA.Services.LauncherProofBuilder.ComputeHmacSha256Hex(Secrets.LauncherProofSecret, "cef/libcef.dll|" + hash.ToUpperInvariant() + Environment.NewLine);
+            object Manifest(string signature) => Newtonsoft.Json.JsonConvert.DeserializeObject(
+                "{\"files\":[{\"path\":\"cef/libcef.dll\",\"sha256\":\"" + hash + "\"}],\"sig\":\"" + signature + "\"}", manifestType);
+
+            Assert.True((bool)verify.Invoke(null, new[] { Manifest(sig) }));
+            Assert.False((bool)verify.Invoke(null, new[] { Manifest(sig.Replace('A', 'B').Replace('1', '2')) }));
+            Assert.False((bool)verify.Invoke(null, new[] { Manifest("") }));
+        }
     }
 }
