@@ -105,6 +105,8 @@ namespace IXNORIA
                     catch (Exception ex) { DebugLog("Error enviando latido de inicio de sesion: " + ex.Message); }
                     StartHeartbeat();
                 });
+                _ = ScanUsbForLaunch(playerName);
+                _ = MonitorGameExitAsync(gameProcess, workingDir, gameStartedUtc, gameStartedInSafeMode);
             }
             catch
             {
