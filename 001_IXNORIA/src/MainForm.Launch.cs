@@ -81,10 +81,10 @@ namespace IXNORIA
 
         private async Task<string> PrepareCefForLaunchAsync(string dir)
         {
-            var missing = CefRequiredRelativePaths.Where(p => !File.Exists(Path.Combine(dir, p.Replace('\\', Path.DirectorySeparatorChar)))).ToList();
-            if (missing.Count == 0) return null;
+            List<string> Missing() => CefRequiredRelativePaths.Where(p => !File.Exists(Path.Combine(dir, p.Replace('\\', Path.DirectorySeparatorChar)))).ToList();
+            if (Missing().Count == 0) return null;
             var repair = await RepairCefBundleAsync(dir);
-            missing = CefRequiredRelativePaths.Where(p => !File.Exists(Path.Combine(dir, p.Replace('\\', Path.DirectorySeparatorChar)))).ToList();
+            var missing = Missing();
             return missing.Count == 0 ? null : "Faltan archivos de CEF: " + string.Join(", ", missing.Take(5)) + (repair != null && !repair.IsConfigured ? " (el servidor de archivos no tiene CEF configurado)" : "");
         }
 

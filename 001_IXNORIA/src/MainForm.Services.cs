@@ -121,12 +121,7 @@ namespace IXNORIA
             try { _config.Save(); } catch (Exception ex) { DebugLog("No se pudo guardar la configuración: " + ex.Message); }
         }
 
-        private static string CalculateFileHashSha256(string path)
-        {
-            using (var sha = SHA256.Create())
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-                return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
-        }
+        private static string CalculateFileHashSha256(string path) => GameIntegrityScanner.ComputeSha256(path);
 
         // As Updater.GetCurrentVersion reads it: the informational version without its "+build" suffix.
         private static string GetCurrentLauncherVersion()
