@@ -7,7 +7,8 @@ checked with LauncherProofBuilder's rule (HMAC-SHA256 over the canonical string,
 secret and the challenge). Players come from data/players.json; session tokens expire SESSION_TTL seconds
 after the last heartbeat. GET /?mode=version (or config) serves data/version.json, with gta_sa_hash_x86 computed
 from files/gta_sa.exe when that file exists and launcher_w7_url_x86/hash pointing at files/NorvoLia.exe (a newer
-build put there for self-update), served under GET /files/<name>; GET /?mode=ip answers the caller's address.
+build put there for self-update), served under GET /files/<name>, and gta/enb_download_url/sha256 for the packages
+files/packages/gta.zip and enb.zip (served by file_server.py); GET /?mode=ip answers the caller's address.
 POST /log records what LogRelayService sends into relay.log. Usage:
   python3 stubs/launcher_api.py [--port 8081] [--secret PLACEHOLDER]
 """
@@ -98,6 +99,11 @@ def version_json(base_url):
     if os.path.exists(os.path.join(files, "NorvoLia.exe")):  # a newer launcher build offered for self-update
         cfg.setdefault("launcher_w7_hash_x86", sha256_of(os.path.join(files, "NorvoLia.exe")))
         cfg["launcher_w7_url_x86"] = cfg.get("launcher_w7_url_x86") or base_url + "files/NorvoLia.exe"
+    for name in ("gta", "enb"):  # packages served by file_server.py under /packages/ on the package host
+        package = os.path.join(files, "packages", name + ".zip")
+        if os.path.exists(package):
+            cfg[name + "_download_url"] = "https://dl.game-downloads.example/packages/" + name + ".zip"
+            cfg[name + "_download_sha256"] = sha256_of(package)
     return cfg
 
 class Handler(BaseHTTPRequestHandler):

@@ -79,5 +79,44 @@ namespace NorvoLia.Tests
             Assert.False((bool)verify.Invoke(null, new[] { Manifest(sig.Replace('A', 'B').Replace('1', '2')) }));
             Assert.False((bool)verify.Invoke(null, new[] { Manifest("") }));
         }
+
+        [Fact]
+        public void PackageExtractsIntoItsFolderAndNeverOverwritesADifferentFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "norvolia-pkg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string Zip(string name, params string[] entries)
+            {
+                string path = Path.Combine(dir, name);
+                using (var zip = new System.IO.Compression.ZipArchive(File.Create(path), System.IO.Compression.ZipArchiveMode.Create))
+                    foreach (string entry in entries)
+                        using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write("official " + entry);
+                return path;
+            }
+            object[] Extract(string archive, string target) => new object[]
+            {
+                archive, target, CallPrivate<object>("AnalyzePackageLayout", new object[] { archive, target }),
+                System.Threading.CancellationToken.None, null, null
+            };
+            try
+            {
+                string package = Zip("gta.zip", "gta_sa.exe", "models/gta3.img");
+                string game = Path.Combine(dir, "game");
+                CallPrivate<object>("ExtractPackageDirectlySafely", Extract(package, game));
+                Assert.Equal("official gta_sa.exe", File.ReadAllText(Path.Combine(game, "gta_sa.exe")));
+                Assert.True(File.Exists(Path.Combine(game, "models", "gta3.img")));
+                CallPrivate<object>("ExtractPackageDirectlySafely", Extract(package, game));
+
+                File.WriteAllText(Path.Combine(game, "gta_sa.exe"), "mine");
+                var refused = Assert.Throws<TargetInvocationException>(() => CallPrivate<object>("ExtractPackageDirectlySafely", Extract(package, game)));
+                Assert.IsType<IOException>(refused.InnerException);
+                Assert.Equal("mine", File.ReadAllText(Path.Combine(game, "gta_sa.exe")));
+
+                string unsafePackage = Zip("evil.zip", "../evil.txt");
+                refused = Assert.Throws<TargetInvocationException>(() => CallPrivate<object>("AnalyzePackageLayout", new object[] { unsafePackage, game }));
+                Assert.IsType<InvalidDataException>(refused.InnerException);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
     }
 }

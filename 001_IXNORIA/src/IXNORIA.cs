@@ -35,7 +35,7 @@ namespace IXNORIA
             DirectoryInfo destinationDirectory = new DirectoryInfo(destination);
             if ((destinationDirectory.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("La carpeta elegida es un enlace y no se puede usar para la instalación.");
-            string destinationRoot = Path.GetFullPath(destination).TrimEnd('\\') + "\\";
+            string destinationRoot = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             int checkedFiles = 0;
             Stopwatch existingCheckClock = Stopwatch.StartNew();
             long lastExistingCheckUpdate = -250;

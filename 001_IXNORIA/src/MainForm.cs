@@ -227,6 +227,9 @@ namespace IXNORIA
                     EnsureAvailableSpace(target, layout.TotalBytes + InstallSafetyMarginBytes, "instalar los archivos del juego");
                     ShowOperationProgress("Comprobando la carpeta de instalación...", 0);
                     await Task.Run(() => PrepareOfficialTargetDirectory(target), token);
+                    await Task.Run(() => ExtractPackageDirectlySafely(archivePath, target, layout, token,
+                        checkedFiles => QueuePackageProgress(operationId, "Comprobando archivos existentes · " + checkedFiles + " de " + layout.TotalFiles, 0),
+                        (written, totalBytes, files, totalFiles) => QueuePackageProgress(operationId, "Extrayendo archivos · " + FormatTransferSize(written) + " de " + FormatTransferSize(totalBytes), totalBytes > 0 ? (int)Math.Min(100, written * 100 / totalBytes) : 100)), token);
                     var exe = Path.Combine(target, "gta_sa.exe");
                     var expectedExe = _remoteLauncherConfig?.gta_sa_hash_x86;
                     if (!File.Exists(exe) || string.IsNullOrWhiteSpace(expectedExe) || !CalculateFileHashSha256(exe).Equals(expectedExe.Trim(), StringComparison.OrdinalIgnoreCase))
