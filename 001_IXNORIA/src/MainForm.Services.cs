@@ -94,6 +94,11 @@ namespace IXNORIA
             bool ready = _launcherVersionVerified && !_isCheckingLauncherUpdate && !_isLaunching && !_inGame;
             btnPlay.Enabled = ready;
             btnPlay.Text = _inGame ? "EN JUEGO" : _isLaunching ? "INICIANDO..." : _isCheckingLauncherUpdate ? "COMPROBANDO..." : !_launcherVersionVerified ? "NO DISPONIBLE" : "JUGAR";
+            if (lblGtaState == null) return;
+            bool installed = TryResolveGamePath(txtGamePath?.Text, out _, out _, out _);
+            lblGtaState.Text = !installed ? "NO INSTALADO" : _modernFilesVerified ? "VERIFICADO" : "INSTALADO";
+            lblGtaState.ForeColor = installed ? GLThemeGreen : System.Drawing.Color.FromArgb(239, 68, 68);
+            lblGtaSub.Text = !installed ? "Instalación requerida" : _modernFilesVerified ? "Archivos oficiales" : "Pendiente de verificación";
         }
 
         private void guna2ButtonPlay_Click(object sender, EventArgs e) => BtnJugar_Click(sender, e);
