@@ -118,5 +118,13 @@ namespace NorvoLia.Tests
             }
             finally { Directory.Delete(dir, true); }
         }
+
+        [Fact]
+        public void WebUiPageIsEmbeddedUnderTheNamesTheWindowExtracts()
+        {
+            var names = typeof(MainForm).Assembly.GetManifestResourceNames();
+            foreach (string name in new[] { "index.html", "app.js", "style.css", "noticias.json", "hero_bg.png", "WebView2Loader.dll" })
+                Assert.Contains("CyteBex.Web." + name, names);
+        }
     }
 }

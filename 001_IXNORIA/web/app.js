@@ -94,14 +94,13 @@
             list.innerHTML = "";
             (m.screenshots || []).forEach(function (shot) {
                 var item = document.createElement("li");
-                var link = document.createElement("a");
-                link.href = shot.url;
-                link.target = "_blank";
-                link.textContent = shot.name;
+                var image = document.createElement("img");
+                image.src = shot.url;
+                image.alt = shot.name;
                 var remove = document.createElement("button");
                 remove.textContent = "Borrar";
                 remove.addEventListener("click", function () { post("deleteScreenshot", { fileName: shot.name }); });
-                item.append(link, " · " + shot.date + " · " + shot.size + " ", remove);
+                item.append(image, " " + shot.name + " · " + shot.date + " · " + shot.size + " ", remove);
                 list.appendChild(item);
             });
         },
