@@ -246,12 +246,9 @@ namespace IXNORIA
     
 
         // ── Instalación de paquetes oficiales ──
-        private static PackageLayout AnalyzePackageLayout(string archive, string target)
-        {
-            PackageLayout layout = InspectPackageSafely(archive, CancellationToken.None, null);
-            if (layout.TotalFiles == 0) throw new InvalidDataException("El paquete descargado está vacío.");
-            return layout;
-        }
+        // InspectPackageSafely already refuses an empty package and every unsafe entry.
+        private static PackageLayout AnalyzePackageLayout(string archive, string target) =>
+            InspectPackageSafely(archive, CancellationToken.None, null);
 
         private static void PrepareOfficialTargetDirectory(string target)
         {

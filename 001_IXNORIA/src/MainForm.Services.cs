@@ -67,16 +67,14 @@ namespace IXNORIA
         private string _activePlayerName = "", _publicIp = "N/A";
         private readonly SampQueryService _sampQuery = new SampQueryService();
 
-        private static HttpClient CreateHttpClient()
-        {
-            var http = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate }) { Timeout = TimeSpan.FromSeconds(20) };
-            try { http.DefaultRequestHeaders.UserAgent.ParseAdd(Secrets.HttpUserAgent); } catch { }
-            return http;
-        }
+        private static HttpClient CreateHttpClient() => CreateLauncherHttpClient(DecompressionMethods.GZip | DecompressionMethods.Deflate, TimeSpan.FromSeconds(20));
 
-        private static HttpClient CreateFileTransferHttpClient()
+        // Multi-GB downloads: no time limit, and the bytes arrive as the server hashed them.
+        private static HttpClient CreateFileTransferHttpClient() => CreateLauncherHttpClient(DecompressionMethods.None, Timeout.InfiniteTimeSpan);
+
+        private static HttpClient CreateLauncherHttpClient(DecompressionMethods decompression, TimeSpan timeout)
         {
-            var http = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.None }) { Timeout = Timeout.InfiniteTimeSpan };
+            var http = new HttpClient(new HttpClientHandler { AutomaticDecompression = decompression }) { Timeout = timeout };
             try { http.DefaultRequestHeaders.UserAgent.ParseAdd(Secrets.HttpUserAgent); } catch { }
             return http;
         }

@@ -97,7 +97,6 @@ namespace IXNORIA
             try { _discordRpc.Initialize(); _discordRpc.SetStatus("En el Launcher", "Esperando para jugar..."); } catch { }
             _logRelay = new LogRelayService(LauncherSettings.LogRelayUrl, () => _sessionToken, () => HardwareId.Get(), DebugLog);
             _logRelay.Start();
-            _usbScanner = new UsbScanner();
             var logger = new Logger(_logRelay);
             _guardian = new Guardian(logger, () => { _ = HandleAntiCheatDetectionAsync("Guardian: herramienta detectada"); });
             _guardian.CheckCleanExit();

@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
 
 namespace IXNORIA
@@ -44,27 +42,16 @@ namespace IXNORIA
         public static void Start(Action<string> onDetected)
         {
             string path = Process.GetCurrentProcess().MainModule?.FileName;
-            string initial = HashOf(path);
-            if (initial == null) return;
+            string initial = StringProtector.Sha256FileHex(path);
+            if (initial.Length == 0) return;
             s_check.Start(() =>
             {
-                string now = HashOf(path);
-                return now != null && now != initial ? "El ejecutable del launcher fue modificado mientras se ejecutaba." : null;
+                string now = StringProtector.Sha256FileHex(path);
+                return now.Length > 0 && now != initial ? "El ejecutable del launcher fue modificado mientras se ejecutaba." : null;
             }, onDetected, 15000);
         }
 
         public static void Stop() => s_check.Stop();
-
-        private static string HashOf(string path)
-        {
-            try
-            {
-                using (var sha = SHA256.Create())
-                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                    return BitConverter.ToString(sha.ComputeHash(fs));
-            }
-            catch { return null; }
-        }
     }
 
     /// <summary>Another process holding a handle that can read or write the launcher's memory (a dumper).</summary>
