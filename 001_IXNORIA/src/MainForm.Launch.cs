@@ -95,13 +95,29 @@ namespace IXNORIA
         {
             var si = new STARTUPINFO { cb = Marshal.SizeOf(typeof(STARTUPINFO)) };
             var cmd = new StringBuilder("\"" + exe + "\" " + args);
-            if (!CreateProcess(exe, cmd, IntPtr.Zero, IntPtr.Zero, false, 0x4 /* CREATE_SUSPENDED */, IntPtr.Zero, workingDir, ref si, out var pi))
+            // Safe mode: this one process gets "disable fullscreen optimizations" through its own environment; nothing is written to Windows.
+            bool safeMode = switchSafeMode != null && switchSafeMode.Checked;
+            IntPtr env = safeMode ? Marshal.StringToHGlobalUni(BuildEnvironmentBlock("__COMPAT_LAYER", "DisableDXMaximizedWindowedMode")) : IntPtr.Zero;
+            try
             {
-                int code = Marshal.GetLastWin32Error();
-                throw new Win32Exception(code, code == 740 ? "ELEVATION_REQUIRED_740" : "No se pudo iniciar gta_sa.exe (error " + code + ").");
+                if (!CreateProcess(exe, cmd, IntPtr.Zero, IntPtr.Zero, false, 0x4 /* CREATE_SUSPENDED */ | (safeMode ? 0x400u /* CREATE_UNICODE_ENVIRONMENT */ : 0), env, workingDir, ref si, out var pi))
+                {
+                    int code = Marshal.GetLastWin32Error();
+                    throw new Win32Exception(code, code == 740 ? "ELEVATION_REQUIRED_740" : "No se pudo iniciar gta_sa.exe (error " + code + ").");
+                }
+                CloseHandle(pi.hProcess);
+                return new SuspendedLaunchContext { Process = Process.GetProcessById(pi.dwProcessId), PrimaryThreadHandle = pi.hThread };
             }
-            CloseHandle(pi.hProcess);
-            return new SuspendedLaunchContext { Process = Process.GetProcessById(pi.dwProcessId), PrimaryThreadHandle = pi.hThread };
+            finally { if (env != IntPtr.Zero) Marshal.FreeHGlobal(env); }
+        }
+
+        // The launcher's environment plus one variable, sorted and NUL-separated as CreateProcess expects (the final NUL comes from StringToHGlobalUni).
+        private static string BuildEnvironmentBlock(string name, string value)
+        {
+            var vars = Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
+                .ToDictionary(v => (string)v.Key, v => (string)v.Value, StringComparer.OrdinalIgnoreCase);
+            vars[name] = value;
+            return string.Concat(vars.OrderBy(v => v.Key, StringComparer.OrdinalIgnoreCase).Select(v => v.Key + "=" + v.Value + "\0")) + "\0";
         }
 
         private static void ResumeSuspendedProcess(SuspendedLaunchContext ctx)
@@ -181,16 +197,10 @@ namespace IXNORIA
             }
         }
 
-        // Runs gta_sa.exe with Windows' compatibility layer on the next start (after a quick crash).
+        // After a quick crash: the next start runs in safe mode (the switch's handler saves it; LaunchSuspendedProcess reads it).
         private void EnableCompatibilityForNextLaunch()
         {
-            try
-            {
-                string exe = Path.Combine((txtGamePath?.Text ?? "").Trim(), "gta_sa.exe");
-                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers"))
-                    key?.SetValue(exe, "~ WINXPSP3 RUNASINVOKER");
-            }
-            catch { }
+            if (switchSafeMode != null) switchSafeMode.Checked = true;
         }
 
         private static string ExtractAntiCheatSummary(string reason)

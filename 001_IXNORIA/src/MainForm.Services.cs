@@ -169,7 +169,7 @@ namespace IXNORIA
             try
             {
                 Directory.CreateDirectory(Logger.LogDirectory);
-                File.AppendAllText(Path.Combine(Logger.LogDirectory, "errors.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {title}{Environment.NewLine}{ex}{Environment.NewLine}{Environment.NewLine}");
+                File.AppendAllText(Path.Combine(Logger.LogDirectory, "launcher_errors.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {title}{Environment.NewLine}{ex}{Environment.NewLine}{Environment.NewLine}");
             }
             catch { }
         }

@@ -33,7 +33,7 @@ namespace IXNORIA
     internal static class EstandardeSetorAgenda { public const String PainelBarPortaria = "Nombre: "; }
     internal static class AprontarCataloqueJuiz { public const String FilePath = "SHA-256: "; }
     internal static class RevestirSiteDinheiro { public const String CarrosselCoachPista = "Motivo: "; }
-    internal static class TraducaoPromocaoLogicaChapeu { public const String CarrosselJogadasCantada = "HASH_NO_DISPONIBLE"; }
+    internal static class TraducaoPromocaoLogicaChapeu { public const String CarrosselJogadasCantada = "ERROR-AL-LEER"; }
 
     // Hex digests: BitConverter's separator.
     internal static class AuraOfertaConta { public const String FilaTrabalho = "-"; }

@@ -46,18 +46,18 @@ namespace IXNORIA
 
         // Dependency check (Components tab).
         public const string DependencyCheckFailed = "No se pudo comprobar.";
-        public const string DependencyNet48Name = ".NET Framework 4.8";
+        public const string DependencyNet48Name = "NET48";
         public const string DependencyNet48Description = "Necesario para ejecutar el launcher.";
         public const string DependencyNet48RegistryPath = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
         public const string DependencyNet48ReleaseValue = "Release";
         public const string DependencyNet48Installed = "Instalado (release ";
         public const string DependencyNet48Missing = "No instalado.";
-        public const string DependencyDirectXName = "DirectX 9.0c";
+        public const string DependencyDirectXName = "DX9";
         public const string DependencyDirectXDescription = "Bibliotecas gráficas que usa GTA San Andreas.";
         public const string DependencyDirectXRuntimeFile = "d3dx9_43.dll";
         public const string DependencyDirectXInstalled = "Instalado.";
         public const string DependencyDirectXMissing = "No se encontró d3dx9_43.dll.";
-        public const string DependencyVcppName = "Visual C++ 2015-2022 (x86)";
+        public const string DependencyVcppName = "VCPP";
         public const string DependencyVcppDescription = "Bibliotecas de ejecución que usan SA-MP y sus plugins.";
         public const string DependencyVcppRegistryPath = @"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x86";
         public const string DependencyVcppInstalledValue = "Installed";
