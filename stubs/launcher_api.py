@@ -5,7 +5,7 @@ POST / with the JSON payloads of AuthService.cs: modes challenge, login, heartbe
 answering {"status": OK_CHALLENGE | OK_AUTHORIZED | OK_HEARTBEAT | OK | ERROR_*}. The launcher's signature is
 checked with LauncherProofBuilder's rule (HMAC-SHA256 over the canonical string, key derived from the launcher
 secret and the challenge). Players come from data/players.json; session tokens expire SESSION_TTL seconds
-after the last heartbeat. GET /?mode=version (or config) serves data/version.json, with gta_sa_hash_x86 computed
+after the last heartbeat. GET /?mode=version serves data/version.json, with gta_sa_hash_x86 computed
 from files/gta_sa.exe when that file exists and launcher_w7_url_x86/hash pointing at files/NorvoLia.exe (a newer
 build put there for self-update), served under GET /files/<name>, and gta/enb_download_url/sha256 for the packages
 files/packages/gta.zip and enb.zip (served by file_server.py); GET /?mode=ip answers the caller's address.
@@ -129,7 +129,7 @@ class Handler(BaseHTTPRequestHandler):
             self.end_headers()
             return self.wfile.write(body)
         mode = parse_qs(url.query).get("mode", [""])[0]
-        if mode in ("version", "config"): self.reply(version_json(f"http://{self.headers.get('Host')}/"))
+        if mode == "version": self.reply(version_json(f"http://{self.headers.get('Host')}/"))
         elif mode == "ip": self.reply({"ip": self.client_address[0]})
         else: self.reply({"status": "ERROR_UNKNOWN_MODE"}, 404)
 

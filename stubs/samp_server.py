@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """STAND-IN for the SA-MP game server's UDP query port (a game's server is not rebuilt here).
 
-Answers the queries SampQueryService sends ('i' info, 'r' rules, 'c' players, 'p' ping) from
+Answers the query SampQueryService sends ('i': info) from
 stubs/data/samp_server.json, read again on every query so a change shows up at the next poll.
 Usage: python3 stubs/samp_server.py [--host 127.0.0.1] [--port 7777] [--data stubs/data/samp_server.json]
 """
@@ -11,10 +11,6 @@ def s32(text):  # int32 length + UTF-8 text
     raw = text.encode("utf-8")
     return struct.pack("<I", len(raw)) + raw
 
-def s8(text):   # byte length + UTF-8 text
-    raw = text.encode("utf-8")[:255]
-    return bytes([len(raw)]) + raw
-
 def answer(packet, data):
     if len(packet) < 11 or packet[:4] != b"SAMP":
         return None
@@ -23,13 +19,6 @@ def answer(packet, data):
     if op == "i":
         return head + bytes([1 if data.get("password") else 0]) + struct.pack("<HH", len(players), data["max_players"]) \
             + s32(data["hostname"]) + s32(data["gamemode"]) + s32(data["language"])
-    if op == "r":
-        rules = data.get("rules", {})
-        return head + struct.pack("<H", len(rules)) + b"".join(s8(k) + s8(str(v)) for k, v in rules.items())
-    if op == "c":
-        return head + struct.pack("<H", len(players)) + b"".join(s8(p["name"]) + struct.pack("<i", p["score"]) for p in players)
-    if op == "p":
-        return packet[:15]
     return None
 
 def main():

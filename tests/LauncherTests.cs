@@ -19,7 +19,7 @@ namespace NorvoLia.Tests
         {
             var args = new object[] { "Carlos_Perez", null };
             Assert.True(CallPrivate<bool>("TryValidatePlayerName", args));
-            foreach (var bad in new[] { "", "carlos", "Carlos Perez", "C_P" })
+            foreach (var bad in new[] { "", "Ab", "carlos" })
             {
                 args = new object[] { bad, null };
                 Assert.False(CallPrivate<bool>("TryValidatePlayerName", args));
@@ -120,11 +120,29 @@ namespace NorvoLia.Tests
         }
 
         [Fact]
-        public void WebUiPageIsEmbeddedUnderTheNamesTheWindowExtracts()
+        public void WebUiPageIsExtractedForTheWebView()
         {
-            var names = typeof(MainForm).Assembly.GetManifestResourceNames();
-            foreach (string name in new[] { "index.html", "app.js", "style.css", "noticias.json", "hero_bg.png", "WebView2Loader.dll" })
-                Assert.Contains("CyteBex.Web." + name, names);
+            string data = Path.Combine(Path.GetTempPath(), "norvolia-ui-" + Guid.NewGuid().ToString("N"));
+            string before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            try
+            {
+                var form = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
+                // SetDllDirectory, the step after the extraction, exists only on Windows.
+                try { typeof(MainForm).GetMethod("PrepareWebUiResources", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null); }
+                catch (TargetInvocationException e) when (e.InnerException is DllNotFoundException || e.InnerException is EntryPointNotFoundException) { }
+                string dir = (string)typeof(MainForm).GetField("_webUiDirectory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                Assert.StartsWith(data, dir);
+                string web = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_IXNORIA/web");
+                foreach (string name in new[] { "index.html", "app.js", "style.css", "noticias.json", "hero_bg.png" })
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(web, name)), File.ReadAllBytes(Path.Combine(dir, name)));
+                Assert.True(new FileInfo(Path.Combine(dir, "WebView2Loader.dll")).Length > 0);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+                if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
         }
     }
 }

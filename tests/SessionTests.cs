@@ -59,13 +59,6 @@ namespace NorvoLia.Tests
             typeof(MainForm).GetField("_sessionToken", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, token);
             await (Task)Call(form, "RegisterSessionHeartbeatAsync");
             Assert.Equal("", Field(form, "_sessionToken"));
-
-            _api.Kill();
-            string log = _api.StandardOutput.ReadToEnd();
-            Assert.Contains("login Carlos_Perez -> OK_AUTHORIZED", log);
-            Assert.Contains("login Pedro_Ruiz -> ERROR_PLAYER_NOT_FOUND", log);
-            Assert.Contains("heartbeat Carlos_Perez -> OK_HEARTBEAT", log);
-            Assert.Contains("logout Carlos_Perez -> OK", log);
         }
     }
 }

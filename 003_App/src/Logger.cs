@@ -18,8 +18,6 @@ namespace IXNORIA
 
         public static string LogDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorvoLia", "logs");
 
-        public Task LogInfoAsync(string message) => WriteAsync("INFO", message);
-
         public async Task LogCriticalAsync(string message)
         {
             await WriteAsync("CRITICAL", message).ConfigureAwait(false);

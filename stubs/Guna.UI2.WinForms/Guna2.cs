@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace Guna.UI2.WinForms.Enums
 {
-    public enum ControlBoxType { CloseBox, MinimizeBox, MaximizeBox }
+    public enum ControlBoxType { CloseBox, MinimizeBox }
 }
 
 namespace Guna.UI2.WinForms
@@ -120,8 +120,6 @@ namespace Guna.UI2.WinForms
         public int BorderRadius { get; set; }
         public HorizontalAlignment TextAlign { get; set; } = HorizontalAlignment.Center;
         public Point TextOffset { get; set; }
-        public Image Image { get; set; }
-        public Size ImageSize { get; set; } = new Size(20, 20);
         public StateColors HoverState { get; } = new StateColors();
         public ShadowDecoration ShadowDecoration { get; } = new ShadowDecoration();
 
@@ -142,12 +140,6 @@ namespace Guna.UI2.WinForms
             if (!Enabled) { fill = ControlPaint.Dark(fill, 0.2f); if (!fill2.IsEmpty) fill2 = ControlPaint.Dark(fill2, 0.2f); }
             Painting.Box(e.Graphics, ClientRectangle, BorderRadius, fill, fill2, Pick(Hovered, HoverState.BorderColor, BorderColor), BorderThickness);
             var bounds = ClientRectangle; bounds.Offset(TextOffset);
-            if (Image != null)
-            {
-                var ir = new Rectangle(bounds.X + 10, (Height - ImageSize.Height) / 2, ImageSize.Width, ImageSize.Height);
-                e.Graphics.DrawImage(Image, ir);
-                if (TextAlign == HorizontalAlignment.Left) { bounds.X = ir.Right + 8; bounds.Width -= ir.Right + 8; }
-            }
             var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine |
                 (TextAlign == HorizontalAlignment.Left ? TextFormatFlags.Left : TextAlign == HorizontalAlignment.Right ? TextFormatFlags.Right : TextFormatFlags.HorizontalCenter);
             TextRenderer.DrawText(e.Graphics, Text, Font, bounds, Enabled ? Pick(Hovered, HoverState.ForeColor, ForeColor) : Color.Gray, flags);
@@ -174,7 +166,6 @@ namespace Guna.UI2.WinForms
             switch (ControlBoxType)
             {
                 case Enums.ControlBoxType.MinimizeBox: form.WindowState = FormWindowState.Minimized; break;
-                case Enums.ControlBoxType.MaximizeBox: form.WindowState = form.WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; break;
                 default: form.Close(); break;
             }
         }
@@ -187,7 +178,6 @@ namespace Guna.UI2.WinForms
             using (var p = new Pen(Pick(Hovered, HoverState.IconColor, IconColor), 1.5f))
             {
                 if (ControlBoxType == Enums.ControlBoxType.MinimizeBox) e.Graphics.DrawLine(p, cx - 5, cy + 3, cx + 5, cy + 3);
-                else if (ControlBoxType == Enums.ControlBoxType.MaximizeBox) e.Graphics.DrawRectangle(p, cx - 5, cy - 5, 10, 10);
                 else { e.Graphics.DrawLine(p, cx - 5, cy - 5, cx + 5, cy + 5); e.Graphics.DrawLine(p, cx + 5, cy - 5, cx - 5, cy + 5); }
             }
         }
@@ -210,7 +200,6 @@ namespace Guna.UI2.WinForms
     {
         public Guna2PictureBox() { BackColor = Color.Transparent; }
         public Color FillColor { get => BackColor; set => BackColor = value; }
-        public int BorderRadius { get; set; }
     }
 
     public class Guna2ProgressBar : Control
@@ -256,14 +245,10 @@ namespace Guna.UI2.WinForms
         public Color FillColor { get; set; } = Color.White;
         public Color BorderColor { get; set; } = Color.FromArgb(213, 218, 223);
         public int BorderRadius { get; set; }
-        public int BorderThickness { get; set; } = 1;
         public string PlaceholderText { get; set; } = string.Empty;
         public Color PlaceholderForeColor { get; set; } = Color.Gray;
         public StateColors FocusedState { get; } = new StateColors();
         public Point TextOffset { get => _textOffset; set { _textOffset = value; LayoutInner(); } }
-        public bool ReadOnly { get => _inner.ReadOnly; set => _inner.ReadOnly = value; }
-        public bool UseSystemPasswordChar { get => _inner.UseSystemPasswordChar; set => _inner.UseSystemPasswordChar = value; }
-        public int MaxLength { get => _inner.MaxLength; set => _inner.MaxLength = value; }
         public override string Text { get => _inner.Text; set => _inner.Text = value; }
         public override Font Font { get => base.Font; set { base.Font = value; _inner.Font = value; LayoutInner(); } }
         public override Color ForeColor { get => base.ForeColor; set { base.ForeColor = value; _inner.ForeColor = value; } }
@@ -297,7 +282,7 @@ namespace Guna.UI2.WinForms
             base.OnPaint(e);
             ApplyColors();
             var border = _inner.Focused && !FocusedState.BorderColor.IsEmpty ? FocusedState.BorderColor : BorderColor;
-            Painting.Box(e.Graphics, ClientRectangle, BorderRadius, CurrentFill, Color.Empty, border, BorderThickness);
+            Painting.Box(e.Graphics, ClientRectangle, BorderRadius, CurrentFill, Color.Empty, border, 1);
             if (_inner.TextLength == 0 && !_inner.Focused && !string.IsNullOrEmpty(PlaceholderText))
                 TextRenderer.DrawText(e.Graphics, PlaceholderText, Font, _inner.Bounds, PlaceholderForeColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         }
