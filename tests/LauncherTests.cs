@@ -59,10 +59,30 @@ namespace NorvoLia.Tests
                 Assert.False(CallPrivate<bool>("IsGameBlockedByMods", args));
                 File.WriteAllText(Path.Combine(dir, "inyector.bat"), "x");
                 Assert.True(CallPrivate<bool>("IsGameBlockedByMods", args));
+
+                // The play chain's integrity scan reports executables with a blocked name too.
+                File.WriteAllText(Path.Combine(dir, "agent.exe"), "x");
+                var found = GameIntegrityScanner.ScanGameDirectory(dir, new HashDatabase());
+                Assert.Contains(found, r => r.RelativePath == "agent.exe" && r.IsBlocked);
             }
             finally { Directory.Delete(dir, true); }
         }
     
+
+        [Fact]
+        public void GameExitIsAwaitedWithoutHoldingTheCaller()
+        {
+            var form = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
+            typeof(MainForm).GetField("_launcherClosing", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, 1);
+            using (var game = System.Diagnostics.Process.Start("sleep", "3"))
+            {
+                var monitor = (System.Threading.Tasks.Task)typeof(MainForm).GetMethod("MonitorGameExitAsync", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(form, new object[] { game, Path.GetTempPath(), DateTime.UtcNow, false });
+                Assert.False(monitor.IsCompleted);
+                game.Kill();
+                Assert.True(monitor.Wait(5000));
+            }
+        }
 
         [Fact]
         public void FileManifestIsAcceptedOnlyWithItsSignature()

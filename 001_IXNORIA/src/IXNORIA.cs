@@ -511,7 +511,7 @@ namespace IXNORIA
 
         private async Task PeriodicForceScanAsync()
         {
-            int[] intervals = new int[] { ServerConfiguredMaxPlayers, 750, 1500 };
+            int[] intervals = new int[] { 100, 750, 1500 };
             foreach (int delay in intervals)
             {
                 try   { await System.Threading.Tasks.Task.Delay(delay); }

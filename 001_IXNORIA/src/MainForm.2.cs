@@ -214,6 +214,8 @@ namespace IXNORIA
                             "GRANDLIFE VAC - ARCHIVOS NO PERMITIDOS",
                             MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                     {
+                        StopHeartbeat(); StopSessionProcessMonitoring();
+                        await LogoutAsync();
                         _isLaunching = false; Interlocked.Exchange(ref _launchGate, 0);
                         lblStatus.Text = "Cancelado por integridad de archivos.";
                         HideOperationProgress();

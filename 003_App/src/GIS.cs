@@ -158,6 +158,23 @@ namespace IXNORIA
             return false;
         }
 
+        // Every file below the folder; a subfolder that denies access is passed over instead of ending the scan.
+        private static IEnumerable<string> EnumerateReadableFiles(string root)
+        {
+            var pending = new Stack<string>();
+            pending.Push(root);
+            while (pending.Count > 0)
+            {
+                string dir = pending.Pop();
+                string[] files, subdirs;
+                try { files = Directory.GetFiles(dir); subdirs = Directory.GetDirectories(dir); }
+                catch (UnauthorizedAccessException) { continue; }
+                catch (IOException) { continue; }
+                foreach (string sub in subdirs) pending.Push(sub);
+                foreach (string file in files) yield return file;
+            }
+        }
+
         public static List<ScanResult> ScanGameDirectory(string gamePath, HashDatabase hashDb, Action<int, int, string> progress = null)
         {
             var results = new List<ScanResult>();
@@ -170,7 +187,7 @@ namespace IXNORIA
                 var sw = Stopwatch.StartNew();
 
                 
-                var files = Directory.EnumerateFiles(gamePath, "*.*", SearchOption.AllDirectories)
+                var files = EnumerateReadableFiles(gamePath)
                     .Where(f => ShouldIncludeFile(f))
                     .ToList();
 
@@ -199,7 +216,7 @@ namespace IXNORIA
                         
                         if (LegitExtensions.Contains(ext))
                         {
-                            if (!BlockedExtensions.Contains(ext))
+                            if (!IsBlockedFile(fileName, ext))
                                 continue;
                         }
 
@@ -400,10 +417,7 @@ namespace IXNORIA
                 if (!_useWmiWatcher)
                     return;
 
-                var query = new WqlEventQuery(
-                    "SELECT * FROM __InstanceCreationEvent WITHIN 2 " +
-                    "WHERE TargetInstance ISA 'Win32_ProcessStartTrace'"
-                );
+                var query = new WqlEventQuery(MonitoringWmiQueries.ProcessStartTrace);
                 _watcher = new ManagementEventWatcher(query);
                 _watcher.EventArrived += OnProcessStart;
                 _watcher.Start();
@@ -539,13 +553,13 @@ namespace IXNORIA
                         {
                             if ((DateTime.UtcNow - _lastGuardianEventTime) < TimeSpan.FromMinutes(5))
                             {
-                                if (parentPid > 0 && !_recentlyKilled.ContainsKey(parentPid))
-                                    _recentlyKilled[parentPid] = DateTime.UtcNow;
+                                if (!_recentlyKilled.ContainsKey(newPid))
+                                    _recentlyKilled[newPid] = DateTime.UtcNow;
                                 return;
                             }
                             _lastGuardianEventTime = DateTime.UtcNow;
-                            if (parentPid > 0 && !_recentlyKilled.ContainsKey(parentPid))
-                                _recentlyKilled[parentPid] = DateTime.UtcNow;
+                            if (!_recentlyKilled.ContainsKey(newPid))
+                                _recentlyKilled[newPid] = DateTime.UtcNow;
                         }
                         catch { }
                     }
@@ -600,7 +614,7 @@ namespace IXNORIA
             try
             {
                 string cpu = WmiFirst("Win32_Processor", "ProcessorId");
-                string board = WmiFirst("Win32_BaseBoard", "ProcessorId");
+                string board = WmiFirst("Win32_BaseBoard", "SerialNumber");
                 string biosSerial = WmiBiosSerialNoSpoof();
                 string mac = SelectMacNoSpoof();
                 

@@ -25,7 +25,7 @@ namespace IXNORIA
         [StructLayout(LayoutKind.Sequential)]
         private struct SYSTEM_HANDLE_ENTRY
         {
-            public ushort OwnerPid, CreatorBackTraceIndex; public byte ObjectType, Flags; public ushort Handle; public IntPtr Object; public uint GrantedAccess;
+            public IntPtr Object, OwnerPid, Handle; public uint GrantedAccess; public ushort CreatorBackTraceIndex, ObjectTypeIndex; public uint HandleAttributes, Reserved;
         }
 
         [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
@@ -35,6 +35,7 @@ namespace IXNORIA
         [DllImport("kernel32.dll")] private static extern bool ReadProcessMemory(IntPtr process, IntPtr address, byte[] buffer, int size, out int read);
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi)] private static extern IntPtr GetProcAddress(IntPtr module, string name);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr GetModuleHandle(string name);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
         [DllImport("ntdll.dll")] private static extern int NtQueryInformationThread(IntPtr thread, int infoClass, out IntPtr info, int length, IntPtr returned);
         [DllImport("ntdll.dll")] private static extern int NtQuerySystemInformation(int infoClass, IntPtr buffer, int length, out int returned);
         [DllImport("wintrust.dll", CharSet = CharSet.Unicode)] private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, IntPtr data);
@@ -75,9 +76,13 @@ namespace IXNORIA
         private static List<KeyValuePair<long, long>> ModuleRanges(int pid)
         {
             var ranges = new List<KeyValuePair<long, long>>();
-            using (var p = Process.GetProcessById(pid))
-                foreach (ProcessModule m in p.Modules)
-                    ranges.Add(new KeyValuePair<long, long>(m.BaseAddress.ToInt64(), m.BaseAddress.ToInt64() + m.ModuleMemorySize));
+            try
+            {
+                using (var p = Process.GetProcessById(pid))
+                    foreach (ProcessModule m in p.Modules)
+                        ranges.Add(new KeyValuePair<long, long>(m.BaseAddress.ToInt64(), m.BaseAddress.ToInt64() + m.ModuleMemorySize));
+            }
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { return null; }
             return ranges;
         }
 
@@ -98,6 +103,7 @@ namespace IXNORIA
         public static string VerifyPebLdrIntegrity(int pid)
         {
             var modules = ModuleRanges(pid);
+            if (modules == null) return null;
             return WithRegions(pid, (process, mbi) =>
                 mbi.Type == MEM_IMAGE && mbi.BaseAddress == mbi.AllocationBase && !InModules(modules, mbi.BaseAddress.ToInt64()) && StartsWithMz(process, mbi.BaseAddress)
                     ? $"Módulo desenlazado del PEB en 0x{mbi.BaseAddress.ToInt64():X}" : null);
@@ -105,25 +111,28 @@ namespace IXNORIA
 
         private static IEnumerable<KeyValuePair<int, long>> ThreadStarts(int pid)
         {
-            using (var p = Process.GetProcessById(pid))
-                foreach (ProcessThread t in p.Threads)
+            ProcessThreadCollection threads;
+            try { using (var p = Process.GetProcessById(pid)) threads = p.Threads; }
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { yield break; }
+            foreach (ProcessThread t in threads)
+            {
+                IntPtr thread = OpenThread(THREAD_QUERY_INFORMATION, false, t.Id);
+                if (thread == IntPtr.Zero) continue;
+                try
                 {
-                    IntPtr thread = OpenThread(THREAD_QUERY_INFORMATION, false, t.Id);
-                    if (thread == IntPtr.Zero) continue;
-                    try
-                    {
-                        // ThreadQuerySetWin32StartAddress = 9
-                        if (NtQueryInformationThread(thread, 9, out IntPtr start, IntPtr.Size, IntPtr.Zero) == 0)
-                            yield return new KeyValuePair<int, long>(t.Id, start.ToInt64());
-                    }
-                    finally { CloseHandle(thread); }
+                    // ThreadQuerySetWin32StartAddress = 9
+                    if (NtQueryInformationThread(thread, 9, out IntPtr start, IntPtr.Size, IntPtr.Zero) == 0)
+                        yield return new KeyValuePair<int, long>(t.Id, start.ToInt64());
                 }
+                finally { CloseHandle(thread); }
+            }
         }
 
         /// <summary>Threads whose start address lies outside every loaded module.</summary>
         public static string ScanThreadStartAddresses(int pid)
         {
             var modules = ModuleRanges(pid);
+            if (modules == null) return null;
             var sb = new StringBuilder();
             foreach (var t in ThreadStarts(pid))
                 if (t.Value != 0 && !InModules(modules, t.Value))
@@ -183,7 +192,7 @@ namespace IXNORIA
                 while (true)
                 {
                     buffer = Marshal.AllocHGlobal(length);
-                    status = NtQuerySystemInformation(16, buffer, length, out int needed); // SystemHandleInformation
+                    status = NtQuerySystemInformation(64, buffer, length, out int needed); // SystemExtendedHandleInformation
                     if (status != unchecked((int)0xC0000004)) break; // STATUS_INFO_LENGTH_MISMATCH
                     Marshal.FreeHGlobal(buffer); buffer = IntPtr.Zero;
                     length = Math.Max(length * 2, needed + 65536);
@@ -196,15 +205,15 @@ namespace IXNORIA
                 try
                 {
                     // The kernel object of the game process: our own handle to it, found in the table.
-                    long count = (uint)Marshal.ReadInt32(buffer);
+                    long count = Marshal.ReadIntPtr(buffer).ToInt64();
                     int entrySize = Marshal.SizeOf(typeof(SYSTEM_HANDLE_ENTRY));
                     var entries = new List<SYSTEM_HANDLE_ENTRY>();
                     IntPtr gameObject = IntPtr.Zero;
                     int self = Process.GetCurrentProcess().Id;
                     for (long i = 0; i < count; i++)
                     {
-                        var e = (SYSTEM_HANDLE_ENTRY)Marshal.PtrToStructure(buffer + IntPtr.Size + (int)(i * entrySize), typeof(SYSTEM_HANDLE_ENTRY));
-                        if (e.OwnerPid == (ushort)self && e.Handle == (ushort)target.ToInt64()) gameObject = e.Object;
+                        var e = (SYSTEM_HANDLE_ENTRY)Marshal.PtrToStructure(buffer + 2 * IntPtr.Size + (int)(i * entrySize), typeof(SYSTEM_HANDLE_ENTRY));
+                        if (e.OwnerPid.ToInt64() == self && e.Handle == target) gameObject = e.Object;
                         entries.Add(e);
                     }
                     if (gameObject == IntPtr.Zero) return null;
@@ -213,19 +222,39 @@ namespace IXNORIA
                     var sb = new StringBuilder();
                     foreach (var e in entries)
                     {
-                        if (e.Object != gameObject || e.OwnerPid == (ushort)self || e.OwnerPid == pid || (e.GrantedAccess & dangerous) == 0) continue;
+                        int ownerPid = (int)e.OwnerPid.ToInt64();
+                        if (e.Object != gameObject || ownerPid == self || ownerPid == pid || (e.GrantedAccess & dangerous) == 0) continue;
                         string owner = "?", ownerPath = null;
-                        try { using (var p = Process.GetProcessById(e.OwnerPid)) { owner = p.ProcessName; ownerPath = p.MainModule?.FileName; } } catch { }
+                        try { using (var p = Process.GetProcessById(ownerPid)) { owner = p.ProcessName; ownerPath = ImagePath(ownerPid) ?? p.MainModule?.FileName; } } catch { }
                         if (owner.Equals("csrss", StringComparison.OrdinalIgnoreCase) || owner.Equals("lsass", StringComparison.OrdinalIgnoreCase) || owner.Equals("System", StringComparison.OrdinalIgnoreCase)) continue;
-                        // Signed system and security software (antivirus, Task Manager) opens such handles too.
-                        if (ownerPath != null && IsTrustedSignedFile(ownerPath)) continue;
-                        sb.AppendLine($"{owner} (PID {e.OwnerPid}) acceso 0x{e.GrantedAccess:X}");
+                        // Microsoft-signed system and security software (Defender, Task Manager) opens such handles too.
+                        if (ownerPath != null && IsTrustedSignedFile(ownerPath) && IsMicrosoftSigned(ownerPath)) continue;
+                        sb.AppendLine($"{owner} (PID {ownerPid}) acceso 0x{e.GrantedAccess:X}");
                     }
                     return sb.Length > 0 ? sb.ToString().TrimEnd() : null;
                 }
                 finally { CloseHandle(target); }
             }
             finally { if (buffer != IntPtr.Zero) Marshal.FreeHGlobal(buffer); }
+        }
+
+        // The image path of a process, also for elevated and protected ones whose main module cannot be read.
+        private static string ImagePath(int pid)
+        {
+            IntPtr process = OpenProcess(0x1000, false, pid); // PROCESS_QUERY_LIMITED_INFORMATION
+            if (process == IntPtr.Zero) return null;
+            try
+            {
+                var name = new StringBuilder(1024); int size = name.Capacity;
+                return QueryFullProcessImageName(process, 0, name, ref size) ? name.ToString() : null;
+            }
+            finally { CloseHandle(process); }
+        }
+
+        private static bool IsMicrosoftSigned(string path)
+        {
+            try { return System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path).Subject.Contains("O=Microsoft Corporation"); }
+            catch { return false; }
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -244,9 +273,11 @@ namespace IXNORIA
             var file = new WINTRUST_FILE_INFO { cbStruct = Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = path };
             IntPtr pFile = Marshal.AllocHGlobal(file.cbStruct);
             IntPtr pData = IntPtr.Zero;
+            bool copied = false;
             try
             {
                 Marshal.StructureToPtr(file, pFile, false);
+                copied = true;
                 var data = new WINTRUST_DATA { cbStruct = Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
                 pData = Marshal.AllocHGlobal(data.cbStruct);
                 Marshal.StructureToPtr(data, pData, false);
@@ -254,6 +285,7 @@ namespace IXNORIA
             }
             finally
             {
+                if (copied) Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
                 Marshal.FreeHGlobal(pFile);
                 if (pData != IntPtr.Zero) Marshal.FreeHGlobal(pData);
             }

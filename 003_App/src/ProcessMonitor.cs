@@ -135,10 +135,11 @@ namespace IXNORIA {
                 this.onActivity = onActivity;
                 this.cts = new CancellationTokenSource();
 
-                Task.Run(() => ForegroundMonitorLoop(), cts.Token);
-                Task.Run(() => ProcessCreateLoop(), cts.Token);
-                Task.Run(() => TargetMemoryScanLoop(), cts.Token);
-                Task.Run(() => HostSuspiciousProcessLoop(cts.Token));
+                CancellationToken token = cts.Token;
+                Task.Run(() => ForegroundMonitorLoop(token), token);
+                Task.Run(() => ProcessCreateLoop(token), token);
+                Task.Run(() => TargetMemoryScanLoop(token), token);
+                Task.Run(() => HostSuspiciousProcessLoop(token));
 
                 StartCreationWatcher();
             }
@@ -175,7 +176,7 @@ namespace IXNORIA {
                             onViolation(BuildProcessViolationMessage(details, moduleReason, false) + message);
                         }
                     } catch {
-                    }
+                    } finally { process.Dispose(); }
                 }
             } catch {
             }
@@ -196,7 +197,7 @@ namespace IXNORIA {
                         string message = string.IsNullOrWhiteSpace(context) ? string.Empty : " durante " + context.Trim();
                         if (onViolation != null) onViolation(BuildProcessViolationMessage(details, "Blocked Name", false) + message);
                     } catch {
-                    }
+                    } finally { process.Dispose(); }
                 }
             } catch {
             }
@@ -221,8 +222,8 @@ namespace IXNORIA {
             }
         }
 
-        private async Task ForegroundMonitorLoop() {
-            while (cts != null && !cts.IsCancellationRequested) {
+        private async Task ForegroundMonitorLoop(CancellationToken token) {
+            while (!token.IsCancellationRequested) {
                 try {
                     ProcessDetails details = GetForegroundProcessDetails();
                     if (details == null || IsSystemProcess(details.Name)) {
@@ -249,16 +250,16 @@ namespace IXNORIA {
                 } catch {
                 }
                 try {
-                    await Task.Delay(GetMonitoringIntervalMs(2500), cts.Token);
+                    await Task.Delay(GetMonitoringIntervalMs(2500), token);
                 } catch {
                 }
             }
         }
 
-        private async Task ProcessCreateLoop() {
+        private async Task ProcessCreateLoop(CancellationToken token) {
             await Task.Yield();
             for (int pass = 0; pass < 4; pass++) {
-                if (cts == null || cts.IsCancellationRequested) return;
+                if (token.IsCancellationRequested) return;
                 try {
                     Process[] processes = Process.GetProcesses();
                     foreach (Process process in processes) {
@@ -270,13 +271,13 @@ namespace IXNORIA {
                             if (!ShouldEmit(violationCache, BuildDedupeKey(details, moduleReason), TimeSpan.FromMinutes(5))) continue;
                             if (onViolation != null) onViolation(BuildProcessViolationMessage(details, moduleReason, false) + " durante monitoramento.");
                         } catch {
-                        }
+                        } finally { process.Dispose(); }
                     }
                 } catch {
                 }
                 if (pass >= 3) break;
                 try {
-                    await Task.Delay(GetMonitoringIntervalMs(3000), cts.Token);
+                    await Task.Delay(GetMonitoringIntervalMs(3000), token);
                 } catch {
                     return;
                 }
@@ -527,14 +528,14 @@ namespace IXNORIA {
             return baseName + ".exe";
         }
 
-        private async Task TargetMemoryScanLoop() {
-            while (cts != null && !cts.IsCancellationRequested) {
+        private async Task TargetMemoryScanLoop(CancellationToken token) {
+            while (!token.IsCancellationRequested) {
                 try {
                     ScanTargetMemoryOnce();
                 } catch {
                 }
                 try {
-                    await Task.Delay(GetMonitoringIntervalMs(3000), cts.Token);
+                    await Task.Delay(GetMonitoringIntervalMs(3000), token);
                 } catch {
                 }
             }
@@ -850,7 +851,7 @@ namespace IXNORIA {
                         return true;
                     }
                     reason = "ignored official wuthering waves";
-                    return true;
+                    return false;
                 }
             }
             if (TryFindHostTitleReason(details, out reason)) return true;
@@ -1014,7 +1015,7 @@ namespace IXNORIA {
         private bool IsSystemProcess(string processName) {
             if (string.IsNullOrWhiteSpace(processName)) return true;
             string name = StripExecutableExtension(processName);
-            if (SystemProcessNames.Contains(name)) return true;
+            if (SystemProcessNames.Contains(name) && !HostProcessNames.Contains(name)) return true;
             return name.Equals("Idle", StringComparison.OrdinalIgnoreCase) ||
                    name.Equals("palette", StringComparison.OrdinalIgnoreCase) ||
                    name.Equals("Registry", StringComparison.OrdinalIgnoreCase);
@@ -1123,7 +1124,7 @@ namespace IXNORIA {
                             processId = process.Id;
                         } catch {
                             continue;
-                        }
+                        } finally { process.Dispose(); }
                         currentProcessIds.Add(processId);
                         if (!knownProcessIds.Contains(processId)) {
                             EvaluateProcess(processId);

@@ -20,7 +20,11 @@ namespace IXNORIA
         public static void Terminate(String reason, Int32 graceMs = 500)
         {
             if (Interlocked.Exchange(ref _Terminating, 1) == 1)
+            {
+                // Outra thread já está a terminar o processo: esta espera por ele.
+                Thread.Sleep(Timeout.Infinite);
                 return;
+            }
 
             try
             {

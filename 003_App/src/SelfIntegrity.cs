@@ -27,7 +27,7 @@ namespace IXNORIA
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr GetModuleHandle(String lpModuleName);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("psapi.dll", SetLastError = true)]
         private static extern Boolean GetModuleInformation(IntPtr hProcess, IntPtr hModule, out MODULEINFO lpModuleInfo, UInt32 cb);
 
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -88,12 +88,12 @@ namespace IXNORIA
             if (Interlocked.CompareExchange(ref _Started, 1, 0) != 0)
                 return;
 
-            _Cts = new CancellationTokenSource();
+            CancellationTokenSource cts = _Cts = new CancellationTokenSource();
             _MonitorTask = Task.Run(async () =>
             {
-                try { await Task.Delay(10000, _Cts.Token); } catch { return; }
+                try { await Task.Delay(10000, cts.Token); } catch { return; }
 
-                while (!_Cts.IsCancellationRequested)
+                while (!cts.IsCancellationRequested)
                 {
                     try
                     {
@@ -135,7 +135,7 @@ namespace IXNORIA
                     {
                     }
 
-                    try { await Task.Delay(45000, _Cts.Token); } catch { return; }
+                    try { await Task.Delay(45000, cts.Token); } catch { return; }
                 }
             });
         }
@@ -307,8 +307,8 @@ namespace IXNORIA
                 Int32 peOffset = BitConverter.ToInt32(file, 60);
                 if (peOffset <= 0 || peOffset + 100 > file.Length) return null;
 
-                // RVA e tamanho do diretório de importação
-                Int32 dataDirOffset = peOffset + 80;
+                // RVA e tamanho do diretório de importação (entrada 1 dos data directories: PE32 +96, PE32+ +112)
+                Int32 dataDirOffset = peOffset + 24 + (BitConverter.ToUInt16(file, peOffset + 24) == 0x20B ? 112 : 96) + 8;
                 Int32 importDirRVA = BitConverter.ToInt32(file, dataDirOffset);
                 Int32 importDirSize = BitConverter.ToInt32(file, dataDirOffset + 4);
                 if (importDirRVA == 0 || importDirSize == 0) return null;
@@ -365,7 +365,7 @@ namespace IXNORIA
 
                             Int64 liveVa = liveValue.ToInt64();
 
-                            if (liveVa < 0x400000L || liveVa > 0x7FFFFFFFL) // 32-bit user space range (conservador)
+                            if (liveVa < 0x400000L || liveVa > (IntPtr.Size == 4 ? 0x7FFFFFFFL : 0x7FFFFFFFFFFFL)) // user space range (conservador)
                             {
                                 invalidCount++;
                                 break;
@@ -437,7 +437,7 @@ namespace IXNORIA
                     return null;
 
                 // Lê os bytes da cópia em disco
-                Byte[] originalBytes = ReadSystemDllTextSection(dllPath);
+                Byte[] originalBytes = ReadSystemDllTextSection(dllPath, out UInt32 textRva);
                 if (originalBytes == null)
                     return null;
 
@@ -453,7 +453,7 @@ namespace IXNORIA
                 UInt32 readSize = Math.Min(originalBytes.Length != 0 ? (UInt32)originalBytes.Length : 65536, 65536);
                 Byte[] liveBytes = new Byte[readSize];
                 Int32 rd;
-                if (!ReadProcessMemory(GetCurrentProcess(), modInfo.lpBaseOfDll, liveBytes, (Int32)readSize, out rd) || rd < 512)
+                if (!ReadProcessMemory(GetCurrentProcess(), new IntPtr(modInfo.lpBaseOfDll.ToInt64() + textRva), liveBytes, (Int32)readSize, out rd) || rd < 512)
                     return null;
 
                 Int32 diff = 0;
@@ -504,8 +504,9 @@ namespace IXNORIA
             }
         }
 
-        private static Byte[] ReadSystemDllTextSection(String dllPath)
+        private static Byte[] ReadSystemDllTextSection(String dllPath, out UInt32 textRva)
         {
+            textRva = 0;
             try
             {
                 Byte[] file;
@@ -530,6 +531,7 @@ namespace IXNORIA
                     if (name != ".text") continue;
 
                     UInt32 virtSize = BitConverter.ToUInt32(file, off + 8);
+                    textRva = BitConverter.ToUInt32(file, off + 12);
                     UInt32 rawSize = BitConverter.ToUInt32(file, off + 16);
                     UInt32 rawPtr = BitConverter.ToUInt32(file, off + 20);
 

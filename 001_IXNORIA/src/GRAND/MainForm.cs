@@ -49,7 +49,7 @@ namespace IXNORIA
             int exitCode = -1;
             try
             {
-                gameProcess.WaitForExit();
+                await Task.Run(() => gameProcess.WaitForExit());
                 try { exitCode = gameProcess.ExitCode; }
                 catch { }
             }

@@ -62,7 +62,7 @@ namespace MELVINIX.Updater
                 {
                     try
                     {
-                        if (File.Exists(target))
+                        if (File.Exists(target) && !File.Exists(old))
                         {
                             File.Copy(target, old, true);
                         }
@@ -71,19 +71,22 @@ namespace MELVINIX.Updater
 
                         string afterHash = Sha256Hex(target);
                         if (!string.Equals(afterHash, expectedHash, StringComparison.OrdinalIgnoreCase))
+                        {
+                            RestoreBackup(old, target);
                             throw new Exception("El target quedó con hash distinto tras copiar.");
+                        }
 
                         break;
                     }
                     catch (IOException)
                     {
                         System.Threading.Thread.Sleep(250);
-                        if (i == 19) throw;
+                        if (i == 19) { RestoreBackup(old, target); throw; }
                     }
                     catch (UnauthorizedAccessException)
                     {
                         System.Threading.Thread.Sleep(250);
-                        if (i == 19) throw;
+                        if (i == 19) { RestoreBackup(old, target); throw; }
                     }
                 }
 
@@ -123,6 +126,12 @@ namespace MELVINIX.Updater
 
                 return 2;
             }
+        }
+
+        // Devuelve el exe anterior (.old) a su sitio cuando la copia nueva no quedó bien.
+        private static void RestoreBackup(string old, string target)
+        {
+            try { if (File.Exists(old)) File.Copy(old, target, true); } catch { }
         }
 
         private static void WaitForPidExit(int pid, int timeoutMs)

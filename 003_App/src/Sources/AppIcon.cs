@@ -5,6 +5,9 @@ namespace IXNORIA
 {
     public static class AppIcon
     {
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr handle);
+
         private static Icon filePreloaded;
         private static bool filesChecked = false;
 
@@ -48,12 +51,14 @@ namespace IXNORIA
                         }
                         else
                         {
-                            using (var bmp = new Bitmap(Image.FromStream(fileStream)))
+                            using (var source = Image.FromStream(fileStream))
+                            using (var bmp = new Bitmap(source))
                             {
                                 IntPtr hIcon = bmp.GetHicon();
                                 var temp = Icon.FromHandle(hIcon);
                                 var clone = (Icon)temp.Clone();
                                 temp.Dispose();
+                                DestroyIcon(hIcon);
                                 return clone;
                             }
                         }

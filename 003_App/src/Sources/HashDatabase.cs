@@ -38,7 +38,7 @@ namespace IXNORIA
                 var req = new HttpRequestMessage(HttpMethod.Get, url);
 
                 string etagFile = localCachePath + ".etag";
-                if (File.Exists(etagFile))
+                if (File.Exists(etagFile) && AllowedHashes.Count > 0)
                 {
                     try
                     {
@@ -49,6 +49,7 @@ namespace IXNORIA
                     catch { }
                 }
 
+                using (httpClient == null ? client : null)
                 using (var resp = await client.SendAsync(req))
                 {
                     if (resp.StatusCode == System.Net.HttpStatusCode.NotModified)
@@ -59,6 +60,7 @@ namespace IXNORIA
                         string content = await resp.Content.ReadAsStringAsync();
                         if (!string.IsNullOrWhiteSpace(content))
                         {
+                            AllowedHashes.Clear();
                             using (var reader = new StringReader(content)) ReadFromTextReader(reader);
                             if (!string.IsNullOrWhiteSpace(localCachePath))
                             {

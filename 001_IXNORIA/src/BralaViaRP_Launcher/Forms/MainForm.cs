@@ -122,6 +122,8 @@ namespace IXNORIA
         protected override async void OnFormClosing(FormClosingEventArgs e)
         {
             if (Interlocked.Exchange(ref _shutdownOnce, 1) == 1) return;
+            // La ventana sigue abierta hasta terminar la limpieza; al final se cierra de nuevo.
+            e.Cancel = true;
             Interlocked.Exchange(ref _launcherClosing, 1);
             SaveRememberedValuesIfEnabled();
 
@@ -164,6 +166,7 @@ namespace IXNORIA
                 _processMonitor = null;
             }
             catch { }
+            Close();
         }
         #endregion
     }

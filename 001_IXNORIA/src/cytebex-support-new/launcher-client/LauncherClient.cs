@@ -329,9 +329,9 @@ namespace IXNORIA
                         {
                             string cachePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "integrity_cache.dat");
                             if (File.Exists(cachePath)) File.Delete(cachePath);
+                            PostJsonToWeb(new { action = "cacheCleared", message = "Caché de revisión eliminado con éxito." });
                         }
-                        catch { }
-                        PostJsonToWeb(new { action = "cacheCleared", message = "Caché de revisión eliminado con éxito." });
+                        catch (Exception ex) { PostJsonToWeb(new { action = "toast", message = "No se pudo eliminar el caché de revisión: " + ex.Message, type = "error" }); }
                         break;
                     case "browseFolder":
                         guna2ButtonBrowse_Click(this, EventArgs.Empty);
@@ -479,8 +479,8 @@ namespace IXNORIA
                                         }
                                         if (perfMaster)
                                         {
-                                            if (perfClouds) mContent = System.Text.RegularExpressions.Regex.Replace(mContent, @"NoClouds\s*=\s*\d+", "NoClouds = 1");
-                                            if (perfHeatHaze) mContent = System.Text.RegularExpressions.Regex.Replace(mContent, @"NoHeatHaze\s*=\s*\d+", "NoHeatHaze = 1");
+                                            mContent = System.Text.RegularExpressions.Regex.Replace(mContent, @"NoClouds\s*=\s*\d+", "NoClouds = " + (perfClouds ? "1" : "0"));
+                                            mContent = System.Text.RegularExpressions.Regex.Replace(mContent, @"NoHeatHaze\s*=\s*\d+", "NoHeatHaze = " + (perfHeatHaze ? "1" : "0"));
                                         }
                                         File.WriteAllText(mixSetsPath, mContent);
                                     }

@@ -287,7 +287,7 @@ namespace IXNORIA.Services
             var t = _workerTask;
             if (t != null)
             {
-                try { await Task.WhenAny(t, Task.Delay(maxWaitMs)); } catch { }
+                try { await Task.WhenAny(t, Task.Delay(maxWaitMs)).ConfigureAwait(false); } catch { }
             }
             try { _cts?.Dispose(); } catch { }
             _cts = null;
@@ -297,7 +297,7 @@ namespace IXNORIA.Services
 
         public void Dispose()
         {
-            try { StopAsync(600); } catch { }
+            try { StopAsync(600).Wait(); } catch { }
             GC.SuppressFinalize(this);
         }
     }

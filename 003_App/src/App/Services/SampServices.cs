@@ -54,6 +54,7 @@ namespace IXNORIA.Services
                 UdpClient client = null;
                 try
                 {
+                    stopwatch.Restart();
                     var packet = BuildSampPacket(ip, port, 'i');
                     client = new UdpClient();
                     client.Client.ReceiveTimeout = timeoutMs;

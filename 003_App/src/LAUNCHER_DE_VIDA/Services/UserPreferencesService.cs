@@ -126,6 +126,8 @@ namespace IXNORIA.Services
             {
                 if (File.Exists(_configPath))
                     File.Delete(_configPath);
+                if (!string.IsNullOrWhiteSpace(_legacyLocalLowConfigPath) && File.Exists(_legacyLocalLowConfigPath))
+                    File.Delete(_legacyLocalLowConfigPath);
                 return true;
             }
             catch

@@ -49,7 +49,7 @@ namespace IXNORIA
                                 ExecutionMarkers.Any(suspiciousPath => decodedName.EndsWith(suspiciousPath, StringComparison.OrdinalIgnoreCase)))
                             {
                                 byte[] data = key.GetValue(keyName) as byte[];
-                                if (data != null && data.Length >= 60)
+                                if (data != null && data.Length >= 68)
                                 {
                                     long fileTime = BitConverter.ToInt64(data, 60);
 
