@@ -73,6 +73,10 @@ namespace IXNORIA
             return ReadProcessMemory(process, address, header, 2, out int read) && read == 2 && header[0] == (byte)'M' && header[1] == (byte)'Z';
         }
 
+        // The process has exited, or its modules and threads cannot be read (protected, other bitness).
+        private static bool IsGoneOrDenied(Exception e) =>
+            e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception;
+
         private static List<KeyValuePair<long, long>> ModuleRanges(int pid)
         {
             var ranges = new List<KeyValuePair<long, long>>();
@@ -82,7 +86,7 @@ namespace IXNORIA
                     foreach (ProcessModule m in p.Modules)
                         ranges.Add(new KeyValuePair<long, long>(m.BaseAddress.ToInt64(), m.BaseAddress.ToInt64() + m.ModuleMemorySize));
             }
-            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { return null; }
+            catch (Exception e) when (IsGoneOrDenied(e)) { return null; }
             return ranges;
         }
 
@@ -113,7 +117,7 @@ namespace IXNORIA
         {
             ProcessThreadCollection threads;
             try { using (var p = Process.GetProcessById(pid)) threads = p.Threads; }
-            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { yield break; }
+            catch (Exception e) when (IsGoneOrDenied(e)) { yield break; }
             foreach (ProcessThread t in threads)
             {
                 IntPtr thread = OpenThread(THREAD_QUERY_INFORMATION, false, t.Id);
