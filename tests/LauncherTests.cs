@@ -153,7 +153,7 @@ namespace NorvoLia.Tests
                 catch (TargetInvocationException e) when (e.InnerException is DllNotFoundException || e.InnerException is EntryPointNotFoundException) { }
                 string dir = (string)typeof(MainForm).GetField("_webUiDirectory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                 Assert.StartsWith(data, dir);
-                string web = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_IXNORIA/web");
+                string web = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../web");
                 foreach (string name in new[] { "index.html", "app.js", "style.css", "noticias.json", "hero_bg.png" })
                     Assert.Equal(File.ReadAllBytes(Path.Combine(web, name)), File.ReadAllBytes(Path.Combine(dir, name)));
                 Assert.True(new FileInfo(Path.Combine(dir, "WebView2Loader.dll")).Length > 0);
