@@ -23,31 +23,38 @@ namespace IXNORIA
     internal static class ViciadoRemitenteTatuagem { public const String LoggersS = ""; }
 
     // SobFoxChecker: search pattern, reasons and report lines.
-    internal static class VermelhoCerimoniaBadge { public const String VisualCarrosselConta = "*"; }
-    internal static class DecretoIrmaoEmpreendimento { public const String CalmantePortalHistorico = "Nombre de archivo conocido de SobFox"; }
-    internal static class SemanaBolaVitral { public const String HorarioFitaPortal = "Archivo presente en la carpeta de SobFox"; }
-    internal static class NativoAbridorCaneta { public const String SlotFilialParede = "=== SobFox detectado ==="; }
-    internal static class AbridorEnvelopeGalho { public const String RedeCaixaSorteio = "Carpeta: C:\\ProgramData\\GoogleLSC\\DLC"; }
-    internal static class ClarezaAgendaNegocio { public const String CalmanteRotaBola = "Archivos encontrados: "; }
-    internal static class SendasSinalPressao { public const String FilaPlacaPortaria = "Ruta: "; }
-    internal static class EstandardeSetorAgenda { public const String PainelBarPortaria = "Nombre: "; }
-    internal static class AprontarCataloqueJuiz { public const String FilePath = "SHA-256: "; }
-    internal static class RevestirSiteDinheiro { public const String CarrosselCoachPista = "Motivo: "; }
-    internal static class TraducaoPromocaoLogicaChapeu { public const String CarrosselJogadasCantada = "ERROR-AL-LEER"; }
+    internal static class SobFoxText
+    {
+        public const String SearchPattern = "*";
+        public const String KnownFileNameReason = "Nombre de archivo conocido de SobFox";
+        public const String FileInFolderReason = "Archivo presente en la carpeta de SobFox";
+        public const String ReportHeader = "=== SobFox detectado ===";
+        public const String ReportFolderLine = "Carpeta: C:\\ProgramData\\GoogleLSC\\DLC";
+        public const String ReportFileCountLabel = "Archivos encontrados: ";
+        public const String ReportPathLabel = "Ruta: ";
+        public const String ReportNameLabel = "Nombre: ";
+        public const String ReportSha256Label = "SHA-256: ";
+        public const String ReportReasonLabel = "Motivo: ";
+        public const String ReadError = "ERROR-AL-LEER";
+    }
 
     // Hex digests: BitConverter's separator.
-    internal static class AuraOfertaConta { public const String FilaTrabalho = "-"; }
+    internal static class HexText { public const String BitConverterSeparator = "-"; }
 
     // SelfIntegrity: messages and the system DLLs whose .text section is compared.
-    internal static class AuxComodoPacotePorta { public const String LoteLeituraVincula = "Cabecera PE del launcher inválida o dañada."; }
-    internal static class ComodoPortaAuxPacote { public const String VinculoPortaLote = "Sección .text del launcher modificada: {0} de {1} bytes difieren"; }
-    internal static class PacoteAuxPontoRotaComodo { public const String CampoCanalPipeline = " ({0:F1}%)"; }
-    internal static class CanazFreioPressaoCaneco { public const String RitmoColaComando = ", primer cambio en +0x{0:X}."; }
-    internal static class WindowPontoComprimentoCodigo { public const String PortaRegistroPacoteMoldura = "{0} entradas de importación inválidas"; }
-    internal static class PacoteCodigoDisparoNexo { public const String ExpiracaoCacheRota = " (tabla de importación alterada)."; }
-    internal static class AmbienteAgendaEvento { public const String VelaFeixeFundo = "ntdll.dll"; public const String VelaGoleiroPortaEntrada = "kernel32.dll"; }
-    internal static class WarrantySemanaFiltroBola { public const String AreaNuvemVitral = "\r\n"; }
-    internal static class AuraReadyEspera { public const String VinculoChuvaPainel = "SysWOW64"; }
-    internal static class VitrinePerimetroAliadoCodigo { public const String RegistroVinculoFrameComodoTarefa = "{0}: sección .text modificada en memoria, {1} de {2} bytes difieren"; }
-    internal static class NervoArcoScoreLaudo { public const String VinculoFrameMuseu = " ({0:F1}%, primer cambio en +0x{1:X})."; }
+    internal static class SelfIntegrityText
+    {
+        public const String InvalidPeHeader = "Cabecera PE del launcher inválida o dañada.";
+        public const String TextSectionModified = "Sección .text del launcher modificada: {0} de {1} bytes difieren";
+        public const String PercentSuffix = " ({0:F1}%)";
+        public const String FirstChangeSuffix = ", primer cambio en +0x{0:X}.";
+        public const String InvalidImportEntries = "{0} entradas de importación inválidas";
+        public const String ImportTableAltered = " (tabla de importación alterada).";
+        public const String Ntdll = "ntdll.dll";
+        public const String Kernel32 = "kernel32.dll";
+        public const String FindingSeparator = "\r\n";
+        public const String SysWow64 = "SysWOW64";
+        public const String SystemDllTextSectionModified = "{0}: sección .text modificada en memoria, {1} de {2} bytes difieren";
+        public const String SystemDllDiffSuffix = " ({0:F1}%, primer cambio en +0x{1:X}).";
+    }
 }

@@ -69,7 +69,7 @@ namespace IXNORIA
 
                 if (!IsValidPeHeader(path))
                 {
-                    try { OnCorruptionDetected?.Invoke(AuxComodoPacotePorta.LoteLeituraVincula); } catch { }
+                    try { OnCorruptionDetected?.Invoke(SelfIntegrityText.InvalidPeHeader); } catch { }
                     Environment.Exit(0);
                     return false;
                 }
@@ -269,9 +269,9 @@ namespace IXNORIA
                 Double pctDiff = limit > 0 ? diff * 100.0 / limit : 0;
                 if (pctDiff >= 20.0)
                 {
-                    return String.Format(ComodoPortaAuxPacote.VinculoPortaLote, diff, limit)
-                         + String.Format(PacoteAuxPontoRotaComodo.CampoCanalPipeline, pctDiff)
-                         + String.Format(CanazFreioPressaoCaneco.RitmoColaComando, firstDiff);
+                    return String.Format(SelfIntegrityText.TextSectionModified, diff, limit)
+                         + String.Format(SelfIntegrityText.PercentSuffix, pctDiff)
+                         + String.Format(SelfIntegrityText.FirstChangeSuffix, firstDiff);
                 }
 
                 return null;
@@ -382,7 +382,7 @@ namespace IXNORIA
 
                 if (invalidCount > 2)
                 {
-                    return String.Format(WindowPontoComprimentoCodigo.PortaRegistroPacoteMoldura, invalidCount) + PacoteCodigoDisparoNexo.ExpiracaoCacheRota;
+                    return String.Format(SelfIntegrityText.InvalidImportEntries, invalidCount) + SelfIntegrityText.ImportTableAltered;
                 }
 
                 return null;
@@ -403,15 +403,15 @@ namespace IXNORIA
             {
                 List<String> findings = new List<String>();
 
-                String firstFinding = VerifySystemDllTextSection(AmbienteAgendaEvento.VelaFeixeFundo);
+                String firstFinding = VerifySystemDllTextSection(SelfIntegrityText.Ntdll);
                 if (!String.IsNullOrWhiteSpace(firstFinding))
                     findings.Add(firstFinding);
 
-                String secondFinding = VerifySystemDllTextSection(AmbienteAgendaEvento.VelaGoleiroPortaEntrada);
+                String secondFinding = VerifySystemDllTextSection(SelfIntegrityText.Kernel32);
                 if (!String.IsNullOrWhiteSpace(secondFinding))
                     findings.Add(secondFinding);
 
-                return findings.Count > 0 ? String.Join(WarrantySemanaFiltroBola.AreaNuvemVitral, findings) : null;
+                return findings.Count > 0 ? String.Join(SelfIntegrityText.FindingSeparator, findings) : null;
             }
             catch
             {
@@ -429,7 +429,7 @@ namespace IXNORIA
 
                 if (!File.Exists(dllPath))
                 {
-                    String winDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), AuraReadyEspera.VinculoChuvaPainel);
+                    String winDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), SelfIntegrityText.SysWow64);
                     dllPath = Path.Combine(winDir, dllName);
                 }
 
@@ -471,8 +471,8 @@ namespace IXNORIA
                 Double pctDiff = limit > 0 ? diff * 100.0 / limit : 0;
                 if (pctDiff >= 20.0)
                 {
-                    return String.Format(VitrinePerimetroAliadoCodigo.RegistroVinculoFrameComodoTarefa, dllName, diff, limit)
-                         + String.Format(NervoArcoScoreLaudo.VinculoFrameMuseu, pctDiff, firstDiff);
+                    return String.Format(SelfIntegrityText.SystemDllTextSectionModified, dllName, diff, limit)
+                         + String.Format(SelfIntegrityText.SystemDllDiffSuffix, pctDiff, firstDiff);
                 }
 
                 return null;

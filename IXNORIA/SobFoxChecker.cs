@@ -50,7 +50,7 @@ namespace IXNORIA
                 if (!Directory.Exists(kSobFoxDirectory))
                     return hits;
 
-                String[] files = Directory.GetFiles(kSobFoxDirectory, VermelhoCerimoniaBadge.VisualCarrosselConta, SearchOption.AllDirectories);
+                String[] files = Directory.GetFiles(kSobFoxDirectory, SobFoxText.SearchPattern, SearchOption.AllDirectories);
                 foreach (String path in files)
                 {
                     try
@@ -64,7 +64,7 @@ namespace IXNORIA
                             FilePath = path,
                             FileName = name,
                             Sha256 = sha,
-                            Reason = nameMatch ? DecretoIrmaoEmpreendimento.CalmantePortalHistorico : SemanaBolaVitral.HorarioFitaPortal
+                            Reason = nameMatch ? SobFoxText.KnownFileNameReason : SobFoxText.FileInFolderReason
                         });
                     }
                     catch
@@ -86,7 +86,7 @@ namespace IXNORIA
                 if (!Directory.Exists(kSobFoxDirectory))
                     return false;
 
-                String[] files = Directory.GetFiles(kSobFoxDirectory, VermelhoCerimoniaBadge.VisualCarrosselConta, SearchOption.AllDirectories);
+                String[] files = Directory.GetFiles(kSobFoxDirectory, SobFoxText.SearchPattern, SearchOption.AllDirectories);
                 return files.Length > 0;
             }
             catch
@@ -101,17 +101,17 @@ namespace IXNORIA
                 return String.Empty;
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(NativoAbridorCaneta.SlotFilialParede);
-            sb.AppendLine(AbridorEnvelopeGalho.RedeCaixaSorteio);
-            sb.AppendLine(ClarezaAgendaNegocio.CalmanteRotaBola + detections.Count.ToString());
+            sb.AppendLine(SobFoxText.ReportHeader);
+            sb.AppendLine(SobFoxText.ReportFolderLine);
+            sb.AppendLine(SobFoxText.ReportFileCountLabel + detections.Count.ToString());
             sb.AppendLine();
 
             foreach (SobFoxDetection item in detections)
             {
-                sb.AppendLine(SendasSinalPressao.FilaPlacaPortaria + item.FilePath);
-                sb.AppendLine(EstandardeSetorAgenda.PainelBarPortaria + item.FileName);
-                sb.AppendLine(AprontarCataloqueJuiz.FilePath + item.Sha256);
-                sb.AppendLine(RevestirSiteDinheiro.CarrosselCoachPista + item.Reason);
+                sb.AppendLine(SobFoxText.ReportPathLabel + item.FilePath);
+                sb.AppendLine(SobFoxText.ReportNameLabel + item.FileName);
+                sb.AppendLine(SobFoxText.ReportSha256Label + item.Sha256);
+                sb.AppendLine(SobFoxText.ReportReasonLabel + item.Reason);
                 sb.AppendLine();
             }
 
@@ -126,12 +126,12 @@ namespace IXNORIA
                 using (SHA256 sha = SHA256.Create())
                 {
                     Byte[] hash = sha.ComputeHash(fs);
-                    return BitConverter.ToString(hash).Replace(AuraOfertaConta.FilaTrabalho, String.Empty).ToUpperInvariant();
+                    return BitConverter.ToString(hash).Replace(HexText.BitConverterSeparator, String.Empty).ToUpperInvariant();
                 }
             }
             catch
             {
-                return TraducaoPromocaoLogicaChapeu.CarrosselJogadasCantada;
+                return SobFoxText.ReadError;
             }
         }
     }

@@ -108,7 +108,7 @@ namespace IXNORIA
                 using (SHA256 sha = SHA256.Create())
                 {
                     Byte[] hash = sha.ComputeHash(fs);
-                    return BitConverter.ToString(hash).Replace(AuraOfertaConta.FilaTrabalho, String.Empty).ToUpperInvariant();
+                    return BitConverter.ToString(hash).Replace(HexText.BitConverterSeparator, String.Empty).ToUpperInvariant();
                 }
             }
             catch

@@ -257,15 +257,15 @@ namespace MELVINIX.Updater
 
         private sealed class Args
         {
-            private readonly string[] _a;
-            private Args(string[] a) { _a = a ?? new string[0]; }
+            private readonly string[] _args;
+            private Args(string[] a) { _args = a ?? new string[0]; }
 
             public static Args Parse(string[] a) { return new Args(a); }
 
             public bool HasFlag(string name)
             {
                 string key = "--" + name;
-                foreach (string x in _a)
+                foreach (string x in _args)
                 {
                     if (string.Equals(x, key, StringComparison.OrdinalIgnoreCase)) return true;
                 }
@@ -275,9 +275,9 @@ namespace MELVINIX.Updater
             public string GetString(string name)
             {
                 string key = "--" + name;
-                for (int i = 0; i < _a.Length - 1; i++)
+                for (int i = 0; i < _args.Length - 1; i++)
                 {
-                    if (string.Equals(_a[i], key, StringComparison.OrdinalIgnoreCase)) return _a[i + 1];
+                    if (string.Equals(_args[i], key, StringComparison.OrdinalIgnoreCase)) return _args[i + 1];
                 }
                 return null;
             }
