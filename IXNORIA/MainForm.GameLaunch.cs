@@ -15,7 +15,6 @@ using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using MELVINIX;
 
 namespace IXNORIA
 {

@@ -7,7 +7,6 @@ using System.IO;
 
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using GTA_SAPLUS;
 using Guna.UI2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;

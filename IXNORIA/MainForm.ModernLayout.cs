@@ -12,14 +12,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using global::IXNORIA;
 using Guna.UI2.WinForms;
 using Microsoft.Win32;
-using NorvoLia;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
-using MELVINIX = NorvoLia;
 
 namespace IXNORIA
 {

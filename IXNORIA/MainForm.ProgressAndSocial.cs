@@ -8,9 +8,6 @@ using System.Security.Cryptography;
 using System.Timers;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using MELVINIXInstaller.Models;
-using MELVINIXInstaller.Services;
-using MELVINIXInstaller.Utils;
 using IXNORIA.Services;
 
 namespace IXNORIA

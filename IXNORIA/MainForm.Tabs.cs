@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Net.Http;
-using MELVINIX;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using Guna.UI2.WinForms;
