@@ -72,7 +72,7 @@ namespace IXNORIA
             {
                 if (heroImage.Image != null)
                 {
-                    heroImgH = (int)(heroImgW * ((float)heroImage.Image.Height / (float)heroImage.Image.Width));
+                    heroImgH = (int)(heroImgW * ((float)heroImage.Image.Height / heroImage.Image.Width));
                 }
                 heroImage.Size = new Size(heroImgW, heroImgH);
                 heroImage.Location = new Point(cx - heroImgW / 2, heroTop);

@@ -53,9 +53,7 @@ namespace IXNORIA {
             try {
                 string infoVer = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
                 if (!string.IsNullOrWhiteSpace(infoVer)) {
-                    string clean = infoVer.Split(new char[1] {
-                        '+'
-                    })[0].Trim();
+                    string clean = infoVer.Split('+')[0].Trim();
                     return ParseVersion(clean);
                 }
             } catch {
@@ -87,9 +85,9 @@ namespace IXNORIA {
                     HttpClientHandler handler = GetHandler();
                     using (HttpClient client = new HttpClient(handler, disposeHandler: false)) {
                         client.Timeout = TimeSpan.FromSeconds(12.0);
-                        string body = await FetchServeAsync(client).ConfigureAwait(continueOnCapturedContext: false);
+                        string body = await FetchServeAsync(client).ConfigureAwait(false);
                         JObject data = JObject.Parse(body);
-                        bool maintenance = (bool?)data.Value<bool?>("maint") ?? false;
+                        bool maintenance = data.Value<bool?>("maint") ?? false;
                         if (maintenance) {
                             MessageBox.Show(data.Value<string>("msg") ?? "Service temporarily unavailable.", "Maintenance", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             return false;
@@ -109,7 +107,7 @@ namespace IXNORIA {
                 } catch {
                 }
                 if (attempt < 3) {
-                    await Task.Delay(800 * attempt).ConfigureAwait(continueOnCapturedContext: false);
+                    await Task.Delay(800 * attempt).ConfigureAwait(false);
                     continue;
                 }
                 MessageBox.Show("Unable to verify the launcher right now. The protected serve channel is unavailable.", "Security", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -122,20 +120,15 @@ namespace IXNORIA {
             if (string.IsNullOrWhiteSpace(value)) {
                 return new Version(0, 0, 0, 0);
             }
-            value = value.Trim().TrimStart(new char[2] {
-                'v',
-                'V'
-            });
-            string[] array = value.Split(new char[1] {
-                '.'
-            });
-            if (array.Length == 3) {
+            value = value.Trim().TrimStart('v', 'V');
+            string[] parts = value.Split('.');
+            if (parts.Length == 3) {
                 value += ".0";
             }
-            if (array.Length == 2) {
+            if (parts.Length == 2) {
                 value += ".0.0";
             }
-            if (array.Length == 1) {
+            if (parts.Length == 1) {
                 value += ".0.0.0";
             }
             Version result;
@@ -148,7 +141,7 @@ namespace IXNORIA {
         private static async Task<string> FetchServeAsync(HttpClient client) {
             if (ServeUrl.EndsWith("/version", StringComparison.OrdinalIgnoreCase)) {
                 try {
-                    return await client.GetStringAsync(ServeUrl).ConfigureAwait(continueOnCapturedContext: false);
+                    return await client.GetStringAsync(ServeUrl).ConfigureAwait(false);
                 } catch {
                 }
             }
@@ -158,7 +151,7 @@ namespace IXNORIA {
                 string hwid = HardwareId.Get();
                 string timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
                 string nonce = CreateNonce(16);
-                LauncherChallenge challenge = await FetchChallengeAsync(client).ConfigureAwait(continueOnCapturedContext: false);
+                LauncherChallenge challenge = await FetchChallengeAsync(client).ConfigureAwait(false);
                 string challengeText = challenge?.challenge ?? "";
                 string sid = challenge?.session_id ?? "";
                 string secret = challenge?.session_secret ?? "";
@@ -177,24 +170,22 @@ namespace IXNORIA {
                 };
                 using (StringContent content = new StringContent(data.ToString(Formatting.None), Encoding.UTF8, "application/json")) {
                     try {
-                        HttpResponseMessage response = await client.PostAsync(ServeUrl, content).ConfigureAwait(continueOnCapturedContext: false);
+                        HttpResponseMessage response = await client.PostAsync(ServeUrl, content).ConfigureAwait(false);
                         if (response.IsSuccessStatusCode) {
-                            string result = await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false);
-                            return result;
+                            return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                         }
                     } catch {
                     }
                 }
             } catch {
             }
-            string fallback = await client.GetStringAsync(ServeUrl).ConfigureAwait(continueOnCapturedContext: false);
-            return fallback;
+            return await client.GetStringAsync(ServeUrl).ConfigureAwait(false);
         }
         private static async Task<LauncherChallenge> FetchChallengeAsync(HttpClient client) {
             Exception last = null;
             for (int attempt = 1; attempt <= 3; attempt++) {
                 try {
-                    string raw = await client.GetStringAsync(ChallengeUrl).ConfigureAwait(continueOnCapturedContext: false);
+                    string raw = await client.GetStringAsync(ChallengeUrl).ConfigureAwait(false);
                     LauncherChallenge data = JsonConvert.DeserializeObject<LauncherChallenge>(raw);
                     if (data == null || !data.ok) {
                         throw new IOException("Launcher challenge was unavailable.");
@@ -206,7 +197,7 @@ namespace IXNORIA {
                 if (attempt >= 3) {
                     ExceptionDispatchInfo.Capture(last).Throw();
                 }
-                await Task.Delay(600 * attempt).ConfigureAwait(continueOnCapturedContext: false);
+                await Task.Delay(600 * attempt).ConfigureAwait(false);
             }
             throw new IOException("Launcher challenge was unavailable.");
         }
@@ -215,17 +206,17 @@ namespace IXNORIA {
             return ComputeHmac(secret, message);
         }
         private static string CreateNonce(int length) {
-            byte[] array = new byte[Math.Max(8, length)];
-            using (RandomNumberGenerator randomNumberGenerator = RandomNumberGenerator.Create()) {
-                randomNumberGenerator.GetBytes(array);
+            byte[] nonce = new byte[Math.Max(8, length)];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
+                rng.GetBytes(nonce);
             }
-            return BitConverter.ToString(array).Replace("-", "").ToUpperInvariant();
+            return BitConverter.ToString(nonce).Replace("-", "").ToUpperInvariant();
         }
         private static string ComputeHmac(string key, string message) {
-            byte[] bytes = Encoding.UTF8.GetBytes(key ?? "");
-            byte[] bytes2 = Encoding.UTF8.GetBytes(message ?? "");
-            using (HMACSHA256 hMACSHA = new HMACSHA256(bytes)) {
-                return BitConverter.ToString(hMACSHA.ComputeHash(bytes2)).Replace("-", "").ToUpperInvariant();
+            byte[] keyBytes = Encoding.UTF8.GetBytes(key ?? "");
+            byte[] messageBytes = Encoding.UTF8.GetBytes(message ?? "");
+            using (HMACSHA256 hmac = new HMACSHA256(keyBytes)) {
+                return BitConverter.ToString(hmac.ComputeHash(messageBytes)).Replace("-", "").ToUpperInvariant();
             }
         }
         private static void OpenUrl(string url) {

@@ -10,12 +10,12 @@ namespace IXNORIA {
 
         public async Task<string> ScanConnectedDrives() {
             StringBuilder sb = new StringBuilder();
-            bool flag = false;
+            bool foundRemovable = false;
             try {
                 DriveInfo[] drives = DriveInfo.GetDrives();
                 foreach (DriveInfo drive in drives) {
                     if (drive.IsReady && drive.DriveType == DriveType.Removable) {
-                        flag = true;
+                        foundRemovable = true;
                         sb.AppendLine("Drive: " + drive.Name);
                         sb.AppendLine("  Label: " + drive.VolumeLabel);
                         sb.AppendLine("  Format: " + drive.DriveFormat);
@@ -36,7 +36,7 @@ namespace IXNORIA {
             } catch (Exception ex) {
                 return "Scan failed: " + ex.Message;
             }
-            return flag ? sb.ToString() : null;
+            return foundRemovable ? sb.ToString() : null;
         }
 
         private List<string> FindSuspiciousFiles(string rootPath) {
