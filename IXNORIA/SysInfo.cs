@@ -26,15 +26,15 @@ public static class SysInfo {
             return cachedResult == 1;
         }
         try {
-            bool b = Environment.ProcessorCount <= 2;
-            if (!b) {
+            bool lowEnd = Environment.ProcessorCount <= 2;
+            if (!lowEnd) {
                 MemoryStatusEx status = default(MemoryStatusEx);
                 status.Length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx));
                 if (GlobalMemoryStatusEx(ref status) && status.TotalPhys > 0UL && status.TotalPhys <= 4294967296UL) {
-                    b = true;
+                    lowEnd = true;
                 }
             }
-            cachedResult = b ? 1 : 0;
+            cachedResult = lowEnd ? 1 : 0;
         } catch {
             cachedResult = 0;
         }
